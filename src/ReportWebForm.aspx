@@ -1,4 +1,5 @@
 <%@ Page Language="C#" MasterPageFile="~/MainWebForm.Master" AutoEventWireup="true" Inherits="Jaltavan.WLEWebApp.ReportWebForm" %>
+<%@ Import Namespace="System.Linq" %>
 <%@ Register Src="~/Files/FilterControl.ascx" TagPrefix="wle" TagName="FilterControl" %>
 <asp:Content ID="headContent" ContentPlaceHolderID="headContentPlaceHolder" runat="server">
     <link href="Files/jquery/jquery-ui.min.css" rel="stylesheet" type="text/css" />
@@ -28,7 +29,7 @@
         <tr>
             <td class="ContentsCell">
                 <div id="contentsDiv" runat="server" class="Contents">
-                    <asp:UpdatePanel ID="dateRangeUpdatePanel" runat="server" UpdateMode="Always">
+                    <wle:UpdatePanel ID="dateRangeUpdatePanel" runat="server" UpdateMode="Always">
                         <ContentTemplate>
                             <div class="DateRange">
                                 <asp:Label ID="dateRangeLabel1" runat="server" Text="From:" />
@@ -37,9 +38,11 @@
                                 <asp:TextBox ID="endDateTextBox" runat="server" ClientIDMode="Static" CssClass="DateBox" />
                             </div>
                         </ContentTemplate>
-                    </asp:UpdatePanel>
-                    <asp:TreeView ID="contentsTreeView" runat="server" ShowExpandCollapse="true" CssClass="ContentsTree"
+                    </wle:UpdatePanel>
+                    <wle:TreeView ID="contentsTreeView" runat="server" ShowExpandCollapse="true" CssClass="ContentsTree"
                         OnSelectedNodeChanged="contentsTreeView_SelectedNodeChanged" />
+                    <script type="text/javascript">MyTreeView_Values = {<%= String.Join(",", contentsTreeView.Nodes.Cast<TreeNode>().SelectMany((category, i) =>
+                        category.ChildNodes.Cast<TreeNode>().Select((node, j) => "'" + HttpUtility.JavaScriptStringEncode(node.Value) + "':'" + i + "_" + j + "'"))) %>};</script>
                 </div>
             </td>
             <td class="ReportCell">
@@ -51,7 +54,7 @@
                         </div>
                     </ProgressTemplate>
                 </wle:UpdateProgress>
-                <asp:UpdatePanel ID="reportUpdatePanel" runat="server" UpdateMode="Conditional" ClientIDMode="Static">
+                <wle:UpdatePanel ID="reportUpdatePanel" runat="server" UpdateMode="Conditional" ClientIDMode="Static">
                     <ContentTemplate>
                         <div class="SectionTitle"><asp:Label ID="sectionTitleLabel" runat="server" /></div>
                         <asp:PlaceHolder ID="reportPlaceHolder" runat="server">
@@ -62,7 +65,7 @@
                             <asp:Label ID="reportErrorLabel" runat="server" CssClass="ErrorMessage" />
                         </asp:Panel>
                     </ContentTemplate>
-                </asp:UpdatePanel>
+                </wle:UpdatePanel>
             </td>
         </tr>
     </table>

@@ -16,6 +16,11 @@ namespace WLEWebApp.Tests
         public string Url { get; private set; }
         public string Html { get; private set; }
         public HttpResponseMessage Response { get; private set; }
+        // The form's fields as the browser would post them, kept up to date by pages and partial updates
+        public Dictionary<string, string> Fields { get; private set; } = new Dictionary<string, string>();
+        // The panels of the last partial update: client ID -> content
+        public Dictionary<string, string> Panels { get; } = new Dictionary<string, string>();
+        public Dictionary<string, string> DataItems { get; } = new Dictionary<string, string>();
 
         public Browser(SiteFixture site)
         {
@@ -28,16 +33,64 @@ namespace WLEWebApp.Tests
             return Send(new HttpRequestMessage(HttpMethod.Get, m_BaseUrl + path));
         }
 
-        // Posts the current page's form back: its hidden fields, then the given fields
+        // Posts the current page's form back: its fields, then the given fields
         public string PostBack(Dictionary<string, string> fields, string path = null)
         {
-            Dictionary<string, string> form = HiddenFields(Html);
+            return Send(PostRequest(fields, path));
+        }
+
+        public string PostBack(string target, string argument)
+        {
+            return PostBack(new Dictionary<string, string>() { ["__EVENTTARGET"] = target, ["__EVENTARGUMENT"] = argument });
+        }
+
+        // A partial update as ASP.NET AJAX sends it for an event of target inside the update panel panelUniqueID
+        public string AsyncPostBack(string scriptManagerUniqueID, string panelUniqueID, string target, string argument)
+        {
+            HttpRequestMessage request = PostRequest(new Dictionary<string, string>()
+            {
+                ["__EVENTTARGET"] = target,
+                ["__EVENTARGUMENT"] = argument,
+                [scriptManagerUniqueID] = panelUniqueID + "|" + target,
+                ["__ASYNCPOST"] = "true"
+            }, null);
+            request.Headers.Add("X-MicrosoftAjax", "Delta=true");
+            Response = m_Client.SendAsync(request).Result;
+            string delta = Response.Content.ReadAsStringAsync().Result;
+            Panels.Clear();
+            DataItems.Clear();
+            int pos = 0;
+            while (pos < delta.Length)
+            {
+                string[] head = delta.Substring(pos).Split('|', 4);
+                if (!int.TryParse(head[0], out int length))
+                    throw new System.FormatException("not a partial update: " + Response.RequestMessage.RequestUri);
+                pos += head[0].Length + head[1].Length + head[2].Length + 3;
+                string content = delta.Substring(pos, length);
+                pos += length + 1;
+                if (head[1] == "updatePanel")
+                {
+                    Panels[head[2]] = content;
+                    foreach (KeyValuePair<string, string> field in InputFields(content))
+                        Fields[field.Key] = field.Value;
+                }
+                else if (head[1] == "hiddenField")
+                    Fields[head[2]] = content;
+                else if (head[1] == "dataItem")
+                    DataItems[head[2]] = content;
+            }
+            return delta;
+        }
+
+        private HttpRequestMessage PostRequest(Dictionary<string, string> fields, string path)
+        {
+            Dictionary<string, string> form = new Dictionary<string, string>(Fields);
             foreach (KeyValuePair<string, string> field in fields)
                 form[field.Key] = field.Value;
             string action = WebUtility.HtmlDecode(Regex.Match(Html, "<form[^>]* action=\"([^\"]*)\"").Groups[1].Value);
             HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, path != null ? m_BaseUrl + path : new System.Uri(new System.Uri(Url), action).ToString());
             request.Content = new FormUrlEncodedContent(form);
-            return Send(request);
+            return request;
         }
 
         public string SignIn(string user, string password)
@@ -51,11 +104,16 @@ namespace WLEWebApp.Tests
             });
         }
 
-        public static Dictionary<string, string> HiddenFields(string html)
+        // The hidden and text inputs of html
+        public static Dictionary<string, string> InputFields(string html)
         {
             Dictionary<string, string> fields = new Dictionary<string, string>();
-            foreach (Match m in Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]*)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
-                fields[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value);
+            foreach (Match m in Regex.Matches(html, "<input ([^>]*)>"))
+            {
+                string name = Regex.Match(m.Groups[1].Value, "name=\"([^\"]*)\"").Groups[1].Value;
+                if (name != "" && Regex.IsMatch(m.Groups[1].Value, "type=\"(hidden|text)\""))
+                    fields[name] = WebUtility.HtmlDecode(Regex.Match(m.Groups[1].Value, "value=\"([^\"]*)\"").Groups[1].Value);
+            }
             return fields;
         }
 
@@ -70,6 +128,7 @@ namespace WLEWebApp.Tests
             Response = m_Client.SendAsync(request).Result;
             Url = Response.RequestMessage.RequestUri.ToString();
             Html = Response.Content.ReadAsStringAsync().Result;
+            Fields = InputFields(Html);
             return Html;
         }
     }

@@ -272,7 +272,7 @@ namespace Jaltavan.WLEWebApp
                         exit = true;
                         break;
                 }
-                iPos++;
+                if (!exit) iPos++;
             }
 
             return htmlTable;
@@ -445,7 +445,7 @@ namespace Jaltavan.WLEWebApp
                         chart.AddPoint(pointX, pointY, pointText, pointColor);
                         break;
                 }
-                iPos++;
+                if (!exit) iPos++;
             }
 
             return chart;
@@ -622,7 +622,7 @@ namespace Jaltavan.WLEWebApp
                             chart.AddPoint(pointX, pointY, pointText, pointColor);
                         break;
                 }
-                iPos++;
+                if (!exit) iPos++;
             }
 
             return chart;
@@ -798,7 +798,7 @@ namespace Jaltavan.WLEWebApp
                             chart.AddPoint(pointX, pointY, pointText, pointColor);
                         break;
                 }
-                iPos++;
+                if (!exit) iPos++;
             }
 
             return chart;

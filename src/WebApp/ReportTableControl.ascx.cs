@@ -343,7 +343,7 @@ namespace Jaltavan.WLEWebApp
 				int iInlineChartTextIndex = -1;
 				if (m_InlineChartColumn != -1)
 				{
-					for (int i = 0; i < Math.Min(m_ColumnCount, rowTexts.Count()); i++) if (rowTexts[i].StartsWith("\x01Chart\x01"))
+					for (int i = 0; i < Math.Min(m_ColumnCount, rowTexts.Count()); i++) if (rowTexts[i].StartsWith("\u0001Chart\u0001"))
 						{
 							iInlineChartTextIndex = i;
 							break;

@@ -1,17 +1,485 @@
-/* Stand-in for WLEReport.dll (see wlereport.h): report contents. */
+/* Stand-in for WLEReport.dll (see wlereport.h): report contents, computed from the profile's hits. */
 #include "wlereport.h"
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
 
-int report_table_list(Session *s, Buf *out)
+#define UID_DASHBOARD "0C6C44E3-5C2A-4F1B-9D59-2E4A35B5D001"
+#define UID_HITS "600A495C-4FCF-4841-AB15-FC1A6FAFF6F8"
+#define UID_VISITORS "41B0E628-F09F-46BF-A164-3376BB092571"
+#define UID_TRACKING "388881C0-DDC1-4711-8B24-31896C3E03C2"
+#define UID_GOAL "B5BC5257-4128-453F-90DD-E9ABED8F14BA"
+#define UID_VISITOR_DETAILS "19A97460-108C-4E3B-B0D7-40DA08484285"
+
+enum { dDay, dVisitor, dPage, dFile, dGoal, dSite, dReferrer, dPhrase, dCountry };
+enum { critPage = 1, critVisitor, critCountry, critReferrer, critSite, critPhrase };
+
+typedef struct {
+    const char *uid, *category, *section, *title, *keyName;
+    int dim, crit;
+} Section;
+
+static const Section g_sections[] = {
+    { UID_DASHBOARD, "Summary", "Dashboard", "Dashboard", "", -1, 0 },
+    { UID_HITS, "Activity", "Hits", "Daily Hits", "Date", dDay, 0 },
+    { UID_VISITORS, "Activity", "Visitors", "Top Visitors", "Visitor", dVisitor, critVisitor },
+    { "9E1B7C52-3D4A-4E0F-8C21-5A6B7C8D9E01", "Access", "Pages", "Top Pages", "Page", dPage, critPage },
+    { "9E1B7C52-3D4A-4E0F-8C21-5A6B7C8D9E02", "Access", "Tracked Files", "Tracked Files", "File", dFile, critPage },
+    { "9E1B7C52-3D4A-4E0F-8C21-5A6B7C8D9E03", "Access", "Goals", "Goals", "Goal", dGoal, critPage },
+    { "9E1B7C52-3D4A-4E0F-8C21-5A6B7C8D9E04", "Referrers", "Referrers", "Top Referring Sites", "Referring Site", dSite, critSite },
+    { "9E1B7C52-3D4A-4E0F-8C21-5A6B7C8D9E05", "Referrers", "Referrers", "Top Search Phrases", "Search Phrase", dPhrase, critPhrase },
+    { "9E1B7C52-3D4A-4E0F-8C21-5A6B7C8D9E06", "Geography", "Countries", "Top Countries", "Country", dCountry, critCountry },
+};
+#define SECTION_COUNT (int)(sizeof g_sections / sizeof g_sections[0])
+
+static const char *g_countries[][2] = {
+    { "US", "United States" }, { "DE", "Germany" }, { "GB", "United Kingdom" }, { "FR", "France" }, { "JP", "Japan" },
+    { "CA", "Canada" }, { "BR", "Brazil" }, { "IN", "India" },
+};
+
+typedef struct {
+    Session *s;
+    int startDay, endDay;
+    const char *state;
+    Buf *out;
+    char dateFormat[64];
+} Report;
+
+typedef struct {
+    char *key;          /* the group's key: a day as "%08d", else the dimension's text */
+    int hits, count2;   /* hits; distinct visitors (pages, in the visitors section) */
+    char **seen;        /* the distinct second keys */
+    int seenCount;
+} Group;
+
+/*---------------------------------------------------------------------------*/
+static void cmd(Report *r, const char *name, const char *value)
 {
-    return errAnotherError;
+    buf_addf(r->out, "%s\x1f", name);
+    buf_add(r->out, value);
+    buf_add(r->out, "\x1e");
 }
 
-int report_filters(Session *s, Buf *out)
+static void cmdi(Report *r, const char *name, long value)
 {
-    return errAnotherError;
+    char tmp[32];
+    snprintf(tmp, sizeof tmp, "%ld", value);
+    cmd(r, name, tmp);
+}
+
+/* Value of name in the [section] part of an INI-like state string; 0 where it has none */
+static long state_int(const char *state, const char *section, const char *name)
+{
+    char head[128];
+    const char *p, *end;
+    size_t n = strlen(name);
+    snprintf(head, sizeof head, "[%s]\n", section);
+    if (!(p = strstr(state, head)))
+        return 0;
+    p += strlen(head);
+    end = strstr(p, "\n[");
+    for (; p && *p && (!end || p < end); p = strchr(p, '\n') ? strchr(p, '\n') + 1 : 0)
+        if (!strncmp(p, name, n) && p[n] == '=')
+            return atol(p + n + 1);
+    return 0;
+}
+
+static void civil(int day, int *y, int *m, int *d)
+{
+    int z = day - 25569 + 719468, era = (z >= 0 ? z : z - 146096) / 146097;
+    int doe = z - era * 146097, yoe = (doe - doe / 1460 + doe / 36524 - doe / 146096) / 365;
+    int doy = doe - (365 * yoe + yoe / 4 - yoe / 100), mp = (5 * doy + 2) / 153;
+    *d = doy - (153 * mp + 2) / 5 + 1;
+    *m = mp < 10 ? mp + 3 : mp - 9;
+    *y = yoe + era * 400 + (*m <= 2);
+}
+
+/* A day in the engine's date format (yyyy, MM, M, dd, d) */
+static void format_day(Report *r, int day, char *out, size_t size)
+{
+    const char *f;
+    int y, m, d;
+    size_t n = 0;
+    civil(day, &y, &m, &d);
+    for (f = r->dateFormat; *f && n + 5 < size; ) {
+        if (!strncmp(f, "yyyy", 4)) { n += snprintf(out + n, size - n, "%04d", y); f += 4; }
+        else if (!strncmp(f, "MM", 2)) { n += snprintf(out + n, size - n, "%02d", m); f += 2; }
+        else if (!strncmp(f, "dd", 2)) { n += snprintf(out + n, size - n, "%02d", d); f += 2; }
+        else if (*f == 'M') { n += snprintf(out + n, size - n, "%d", m); f++; }
+        else if (*f == 'd') { n += snprintf(out + n, size - n, "%d", d); f++; }
+        else if (*f == '\\' && f[1]) { out[n++] = f[1]; f += 2; }
+        else out[n++] = *f++;
+    }
+    out[n] = 0;
+}
+
+/*---------------------------------------------------------------------------*/
+/* The key of hit h in dimension dim, into key; returns 0 where the hit has none */
+static int hit_key(const Hit *h, int dim, char *key, size_t size)
+{
+    const char *p, *q;
+    size_t n;
+    switch (dim) {
+    case dDay: snprintf(key, size, "%08d", h->day); return 1;
+    case dVisitor: snprintf(key, size, "%s", h->visitor); return 1;
+    case dPage: snprintf(key, size, "%s", h->page); return 1;
+    case dFile: snprintf(key, size, "%s", h->page); return !strncmp(h->page, "/download/", 10);
+    case dGoal: snprintf(key, size, "%s", h->page); return !strncmp(h->page, "/order/", 7);
+    case dCountry: snprintf(key, size, "%s", h->country); return 1;
+    case dReferrer: snprintf(key, size, "%s", h->referrer); return strcmp(h->referrer, "-") != 0;
+    case dSite:
+        if (!(p = strstr(h->referrer, "://")))
+            return 0;
+        p += 3;
+        snprintf(key, size, "%.*s", (int)strcspn(p, "/?#"), p);
+        return 1;
+    case dPhrase:
+        if (!(p = strstr(h->referrer, "?q=")) && !(p = strstr(h->referrer, "&q=")))
+            return 0;
+        p += 3;
+        for (n = 0, q = p; *q && *q != '&' && n + 1 < size; q++)
+            key[n++] = *q == '+' ? ' ' : *q;
+        key[n] = 0;
+        return n > 0;
+    }
+    return 0;
+}
+
+static int hit_in_range(Report *r, const Hit *h)
+{
+    return h->day >= r->startDay && h->day <= r->endDay;
+}
+
+/* Groups the hits in range whose key in filterDim is filterKey (every hit where filterKey is null) by dim */
+static Group *group_hits(Report *r, int dim, int dim2, int filterDim, const char *filterKey, int *count)
+{
+    Group *groups = 0;
+    char key[1024], key2[1024];
+    int i, j, k, n = 0;
+    for (i = 0; i < r->s->hitCount && !r->s->cancelled; i++) {
+        const Hit *h = &r->s->hits[i];
+        if (!hit_in_range(r, h) || !hit_key(h, dim, key, sizeof key))
+            continue;
+        if (filterKey && (!hit_key(h, filterDim, key2, sizeof key2) || strcmp(key2, filterKey)))
+            continue;
+        for (j = 0; j < n && strcmp(groups[j].key, key); j++)
+            ;
+        if (j == n) {
+            groups = realloc(groups, sizeof(Group) * (n + 1));
+            memset(&groups[n], 0, sizeof(Group));
+            groups[n].key = strdup(key);
+            n++;
+        }
+        groups[j].hits++;
+        hit_key(h, dim2, key2, sizeof key2);
+        for (k = 0; k < groups[j].seenCount && strcmp(groups[j].seen[k], key2); k++)
+            ;
+        if (k == groups[j].seenCount) {
+            groups[j].seen = realloc(groups[j].seen, sizeof(char *) * (k + 1));
+            groups[j].seen[k] = strdup(key2);
+            groups[j].seenCount++;
+            groups[j].count2++;
+        }
+    }
+    *count = n;
+    return groups;
+}
+
+static void free_groups(Group *groups, int count)
+{
+    int i, k;
+    for (i = 0; i < count; i++) {
+        for (k = 0; k < groups[i].seenCount; k++)
+            free(groups[i].seen[k]);
+        free(groups[i].seen);
+        free(groups[i].key);
+    }
+    free(groups);
+}
+
+static int g_sortColumn;
+
+static int compare_groups(const void *a, const void *b)
+{
+    const Group *x = a, *y = b;
+    int c, column = abs(g_sortColumn);
+    if (column == 2)
+        c = x->hits - y->hits;
+    else if (column == 3)
+        c = x->count2 - y->count2;
+    else
+        c = strcmp(x->key, y->key);
+    if (c == 0)
+        c = strcmp(x->key, y->key);
+    return g_sortColumn < 0 ? -c : c;
+}
+
+/*---------------------------------------------------------------------------*/
+/* The text of a group's key cell, with the link tag that ReportTableControl parses */
+static void key_cell(Report *r, const Section *sec, const char *key, int dim, Buf *b)
+{
+    char text[1100];
+    int i;
+    switch (dim) {
+    case dDay:
+        format_day(r, atoi(key), text, sizeof text);
+        buf_add(b, text);
+        return;
+    case dCountry:
+        snprintf(text, sizeof text, "%s", key);
+        for (i = 0; i < (int)(sizeof g_countries / sizeof g_countries[0]); i++)
+            if (!strcmp(g_countries[i][0], key))
+                snprintf(text, sizeof text, "%s", g_countries[i][1]);
+        buf_addf(b, "<link text=\"%s\" trackeditem=\"%s\" filter=\"%d;%s\">", text, key, critCountry, key);
+        return;
+    case dVisitor:
+        buf_addf(b, "<link text=\"%s\" trackedvisitor=\"%s\" filter=\"%d;%s\">", key, key, critVisitor, key);
+        return;
+    case dFile:
+        buf_addf(b, "<link text=\"%s\" trackedfile=\"%s\" filter=\"%d;%s\">", key, key, critPage, key);
+        return;
+    case dGoal:
+        buf_addf(b, "<link text=\"%s\" goal=\"%s\" filter=\"%d;%s\">", key, key, critPage, key);
+        return;
+    case dReferrer:
+        buf_addf(b, "<link url=\"%s\" text=\"%s\" filter=\"%d;%s\">", key, key, critReferrer, key);
+        return;
+    default:
+        buf_addf(b, "<link text=\"%s\" trackeditem=\"%s\" filter=\"%d;%s\">", key, key, sec ? sec->crit : 0, key);
+    }
+}
+
+/* One table of groups by dim: sorted, paged and sized by the state of tableUID; top > 0 shows that many rows unpaged */
+static void group_table(Report *r, const Section *sec, const char *tableUID, const char *title, const char *keyName,
+                        int dim, int filterDim, const char *filterKey, int top)
+{
+    Buf row = {0};
+    Group *groups;
+    int count, i, first, last, total = 0, perPage, pages, page, maxHits = 0, sort;
+    int dim2 = dim == dVisitor ? dPage : dVisitor;
+    groups = group_hits(r, dim, dim2, filterDim, filterKey, &count);
+    sort = (int)state_int(r->state, tableUID, "TableSortColumn");
+    if (sort == 0 || abs(sort) > 3)
+        sort = dim == dDay ? 1 : -2;
+    perPage = (int)state_int(r->state, tableUID, "TableItemsPerPage");
+    if (perPage <= 0)
+        perPage = 10;
+    if (top > 0)
+        perPage = top;
+    pages = count ? (count + perPage - 1) / perPage : 1;
+    page = (int)state_int(r->state, tableUID, "TablePage");
+    if (page < 1 || top > 0)
+        page = 1;
+    if (page > pages)
+        page = pages;
+    g_sortColumn = sort;
+    qsort(groups, count, sizeof(Group), compare_groups);
+    for (i = 0; i < count; i++) {
+        total += groups[i].hits;
+        if (groups[i].hits > maxHits)
+            maxHits = groups[i].hits;
+    }
+
+    cmd(r, "TableBegin", "");
+    cmd(r, "UID", tableUID);
+    cmd(r, "TableTitle", title);
+    cmdi(r, "TableColumnCount", 4);
+    cmd(r, "TableWidths", "60%\t15%\t\t15%");
+    buf_addf(&row, "SortableColumns=%d\nSortColumn=%d", top > 0 ? 0 : 14, sort);
+    cmd(r, "TableSortingInfo", row.data);
+    row.len = 0;
+    if (top <= 0) {
+        buf_addf(&row, "PageCount=%d\nPageIndex=%d\nItemsPerPage=%d\nDefaultItemsPerPage=10\nItemCount=%d", pages, page, perPage, count);
+        cmd(r, "TablePagingInfo", row.data);
+        row.len = 0;
+    }
+    buf_addf(&row, "Column=2\nMaxChartValue=%d", maxHits);
+    cmd(r, "TableInlineChartInfo", row.data);
+    row.len = 0;
+    buf_addf(&row, "%s\tHits\t\x01" "Chart\x01\t%s", keyName, dim == dVisitor ? "Pages" : "Visitors");
+    cmd(r, "TableTitleRow", row.data);
+    first = (page - 1) * perPage;
+    last = first + perPage < count ? first + perPage : count;
+    for (i = first; i < last; i++) {
+        row.len = 0;
+        key_cell(r, sec, groups[i].key, dim, &row);
+        buf_addf(&row, "\t%d\t\x01" "Chart\x01%d\t%d", groups[i].hits, groups[i].hits, groups[i].count2);
+        cmd(r, (i - first) % 2 ? "TableRow2" : "TableRow1", row.data);
+    }
+    row.len = 0;
+    buf_addf(&row, "Total\t%d\t\x01" "Chart\x01\t", total);
+    cmd(r, "TableSummaryRow", row.data);
+    cmd(r, "TableEnd", "");
+    free(row.data);
+    free_groups(groups, count);
+}
+
+/* Referring sites, each a solid row followed by its referrer URLs */
+static void sites_table(Report *r, const Section *sec, int top)
+{
+    Buf row = {0};
+    Group *sites, *urls;
+    int count, urlCount, i, j, perPage, pages, page, first, last;
+    char site[1024];
+    sites = group_hits(r, dSite, dVisitor, 0, 0, &count);
+    g_sortColumn = -2;
+    qsort(sites, count, sizeof(Group), compare_groups);
+    perPage = top > 0 ? top : (int)state_int(r->state, sec->uid, "TableItemsPerPage");
+    if (perPage <= 0)
+        perPage = 10;
+    pages = count ? (count + perPage - 1) / perPage : 1;
+    page = top > 0 ? 1 : (int)state_int(r->state, sec->uid, "TablePage");
+    page = page < 1 ? 1 : page > pages ? pages : page;
+    cmd(r, "TableBegin", "");
+    cmd(r, "UID", sec->uid);
+    cmd(r, "TableTitle", sec->title);
+    cmdi(r, "TableColumnCount", 3);
+    cmd(r, "TableWidths", "70%\t15%\t15%");
+    cmd(r, "TableSortingInfo", "SortableColumns=0\nSortColumn=0");
+    if (top <= 0) {
+        buf_addf(&row, "PageCount=%d\nPageIndex=%d\nItemsPerPage=%d\nDefaultItemsPerPage=10\nItemCount=%d", pages, page, perPage, count);
+        cmd(r, "TablePagingInfo", row.data);
+    }
+    cmd(r, "TableTitleRow", "Referrer\tHits\tVisitors");
+    first = (page - 1) * perPage;
+    last = first + perPage < count ? first + perPage : count;
+    for (i = first; i < last; i++) {
+        row.len = 0;
+        buf_addf(&row, "<link text=\"%s\" filter=\"%d;%s\">", sites[i].key, critSite, sites[i].key);
+        cmd(r, "TableSolidRow", row.data);
+        snprintf(site, sizeof site, "%s", sites[i].key);
+        urls = group_hits(r, dReferrer, dVisitor, dSite, site, &urlCount);
+        qsort(urls, urlCount, sizeof(Group), compare_groups);
+        for (j = 0; j < urlCount; j++) {
+            row.len = 0;
+            key_cell(r, sec, urls[j].key, dReferrer, &row);
+            buf_addf(&row, "\t%d\t%d", urls[j].hits, urls[j].count2);
+            cmd(r, j % 2 ? "TableRow2" : "TableRow1", row.data);
+        }
+        free_groups(urls, urlCount);
+    }
+    cmd(r, "TableEnd", "");
+    free(row.data);
+    free_groups(sites, count);
+}
+
+/* Every hit of one visitor */
+static void visitor_hits_table(Report *r, const char *visitor)
+{
+    Buf row = {0};
+    char date[64];
+    int i, n = 0;
+    cmd(r, "TableBegin", "");
+    cmd(r, "UID", UID_VISITOR_DETAILS);
+    cmd(r, "TableTitle", "Visitor Hits");
+    cmdi(r, "TableColumnCount", 3);
+    cmd(r, "TableWidths", "25%\t35%\t40%");
+    cmd(r, "TableSortingInfo", "SortableColumns=0\nSortColumn=0");
+    cmd(r, "TableTitleRow", "Date and Time\tPage\tReferrer");
+    for (i = 0; i < r->s->hitCount; i++) {
+        const Hit *h = &r->s->hits[i];
+        if (!hit_in_range(r, h) || strcmp(h->visitor, visitor))
+            continue;
+        format_day(r, h->day, date, sizeof date);
+        row.len = 0;
+        buf_addf(&row, "%s %02d:%02d:%02d\t%s\t%s", date, h->seconds / 3600, h->seconds / 60 % 60, h->seconds % 60, h->page, h->referrer);
+        cmd(r, n++ % 2 ? "TableRow2" : "TableRow1", row.data);
+    }
+    cmd(r, "TableEnd", "");
+    free(row.data);
+}
+
+/*---------------------------------------------------------------------------*/
+static const Section *find_section(const char *uid)
+{
+    int i;
+    for (i = 0; i < SECTION_COUNT; i++)
+        if (!strcmp(g_sections[i].uid, uid))
+            return &g_sections[i];
+    return 0;
+}
+
+static void section_report(Report *r, const Section *sec, int top)
+{
+    if (sec->dim == dSite)
+        sites_table(r, sec, top);
+    else
+        group_table(r, sec, sec->uid, sec->title, sec->keyName, sec->dim, 0, 0, top);
+}
+
+static void header(Report *r, const char *title, int dashboard)
+{
+    cmd(r, "SectionTitle", title);
+    cmdi(r, "ChartMode", r->s->profile.chartMode);
+    cmdi(r, "ReportStyle", r->s->profile.reportStyle);
+    cmdi(r, "DashboardMode", dashboard);
+    cmdi(r, "RawDataAvailable", r->s->profile.rawData);
+}
+
+/* The report about one item: its hits per day, and for a file or goal the visitors that reached it */
+static void item_report(Report *r, const char *uid, const char *item)
+{
+    char title[1200], tableUID[128];
+    const Section *sec = find_section(uid);
+    int dim = !strcmp(uid, UID_TRACKING) ? dFile : !strcmp(uid, UID_GOAL) ? dGoal :
+              !strcmp(uid, UID_VISITOR_DETAILS) ? dVisitor : sec ? sec->dim : dPage;
+    snprintf(title, sizeof title, "%s: %s", dim == dFile ? "Tracked File" : dim == dGoal ? "Goal" : dim == dVisitor ? "Visitor" :
+             sec ? sec->keyName : "Item", item);
+    header(r, title, 0);
+    cmd(r, "UID", uid);
+    snprintf(tableUID, sizeof tableUID, "%s-Daily", uid);
+    group_table(r, sec, tableUID, "Daily Hits", "Date", dDay, dim, item, 0);
+    if (dim == dFile || dim == dGoal) {
+        snprintf(tableUID, sizeof tableUID, "%s-Visitors", uid);
+        group_table(r, sec, tableUID, "Visitors", "Visitor", dVisitor, dim, item, 0);
+    } else if (dim == dVisitor)
+        visitor_hits_table(r, item);
 }
 
 int report_create(Session *s, const char *uid, const char *item, int startDay, int endDay, const char *state, Buf *out, int csv)
 {
-    return errAnotherError;
+    Report r = { s, startDay, endDay, state, out };
+    setting("DateFormat", r.dateFormat, sizeof r.dateFormat);
+    char uids[1024], *one, *save;
+    const Section *sec;
+    int i, found = 0;
+    if (item[0] || !strcmp(uid, UID_TRACKING) || !strcmp(uid, UID_GOAL) || !strcmp(uid, UID_VISITOR_DETAILS)) {
+        item_report(&r, uid, item);
+        return errOK;
+    }
+    if (!strcmp(uid, UID_DASHBOARD)) {
+        header(&r, "Dashboard", 1);
+        for (i = 1; i < SECTION_COUNT; i++)
+            if (g_sections[i].dim != dPhrase && g_sections[i].dim != dFile && g_sections[i].dim != dGoal) {
+                cmd(&r, "SectionTitle", g_sections[i].section);
+                cmd(&r, "UID", g_sections[i].uid);
+                section_report(&r, &g_sections[i], 5);
+            }
+        return errOK;
+    }
+    /* sections that share a name in one category come as one report, their UIDs joined with ';' */
+    snprintf(uids, sizeof uids, "%s", uid);
+    for (one = strtok_r(uids, ";", &save); one; one = strtok_r(0, ";", &save)) {
+        if (!(sec = find_section(one)))
+            continue;
+        if (!found++)
+            header(&r, sec->section, 0);
+        cmd(&r, "UID", sec->uid);
+        section_report(&r, sec, 0);
+    }
+    return found ? errOK : errFileNotFound;
+}
+
+int report_table_list(Session *s, Buf *out)
+{
+    int i;
+    for (i = 0; i < SECTION_COUNT; i++)
+        buf_addf(out, "%s\t%s\t%s\n", g_sections[i].category, g_sections[i].section, g_sections[i].uid);
+    return errOK;
+}
+
+int report_filters(Session *s, Buf *out)
+{
+    buf_add(out, "[]");
+    return errOK;
 }

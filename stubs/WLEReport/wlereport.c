@@ -86,7 +86,7 @@ static int split_tabs(char *line, char **fields, int max)
     return n;
 }
 
-static void setting(const char *name, char *value, size_t size)
+void setting(const char *name, char *value, size_t size)
 {
     char line[512];
     size_t n = strlen(name);

@@ -38,6 +38,9 @@ typedef struct Session {
     struct Session *next;
 } Session;
 
+/* wlereport.c: a value of settings.ini */
+void setting(const char *name, char *value, size_t size);
+
 /* report.c */
 int report_table_list(Session *s, Buf *out);
 int report_filters(Session *s, Buf *out);
