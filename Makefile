@@ -28,7 +28,7 @@ client: $(NPM)/.package-lock.json
 	cp -r $(NPM)/amcharts3/amcharts/amcharts.js $(NPM)/amcharts3/amcharts/serial.js $(NPM)/amcharts3/amcharts/pie.js $(NPM)/amcharts3/amcharts/images $(FILES)/amcharts/html5/
 	cp -r $(NPM)/ammap3/ammap/ammap_amcharts_extension.js $(NPM)/ammap3/ammap/images $(FILES)/ammap/html5/
 	cp $(NPM)/ammap3/ammap/maps/js/worldLow.js $(NPM)/ammap3/ammap/maps/js/usaHigh.js $(FILES)/ammap/html5/maps/js/
-	cp $(NPM)/swfobject/index.js $(FILES)/amcharts/flash/swfobject.js
+	sed "s/module.exports=swfobject;//" $(NPM)/swfobject/index.js > $(FILES)/amcharts/flash/swfobject.js
 
 $(NPM)/.package-lock.json: package.json
 	npm ci --no-audit --no-fund

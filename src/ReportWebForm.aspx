@@ -57,7 +57,7 @@
                 <wle:UpdatePanel ID="reportUpdatePanel" runat="server" UpdateMode="Conditional" ClientIDMode="Static">
                     <ContentTemplate>
                         <div class="SectionTitle"><asp:Label ID="sectionTitleLabel" runat="server" /></div>
-                        <asp:PlaceHolder ID="reportPlaceHolder" runat="server">
+                        <asp:PlaceHolder ID="reportPlaceHolder" runat="server" EnableViewState="false">
                             <wle:FilterControl ID="reportFilterControl" runat="server" />
                         </asp:PlaceHolder>
                         <asp:Panel ID="reportErrorPanel" runat="server" Visible="false">

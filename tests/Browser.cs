@@ -33,6 +33,11 @@ namespace WLEWebApp.Tests
             return Send(new HttpRequestMessage(HttpMethod.Get, m_BaseUrl + path));
         }
 
+        public byte[] GetBytes(string path)
+        {
+            return m_Client.GetByteArrayAsync(m_BaseUrl + path).Result;
+        }
+
         // Posts the current page's form back: its fields, then the given fields
         public string PostBack(Dictionary<string, string> fields, string path = null)
         {

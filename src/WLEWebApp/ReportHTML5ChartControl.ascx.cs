@@ -497,7 +497,7 @@ namespace Jaltavan.WLEWebApp
 
             for (int i = 0; i < m_SeriesList.Count; i++)
             {
-                seriesList.Add(new {index = i, title = GetTruncatedLongString(m_SeriesList[i].name, 40), n = 2, i = i});
+                seriesList.Add(new {index = i, valueField = i.ToString(), title = GetTruncatedLongString(m_SeriesList[i].name, 40), n = 2, i = i});
             }
 
             var chartData = new List<Dictionary<string, object>>();

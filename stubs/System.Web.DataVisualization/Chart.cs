@@ -158,17 +158,54 @@ namespace System.Web.UI.DataVisualization.Charting
         public bool IsSameFontSizeForAllAxes { get; set; }
         public ChartArea3DStyle Area3DStyle { get; private set; }
 
+        // Sets the axes' Minimum and Maximum: X from the points' X values, Y from zero to the largest Y value
         public void RecalculateAxesScale()
         {
+            double xMin = double.MaxValue, xMax = double.MinValue, yMax = 0;
+            foreach (Series series in m_Series)
+                foreach (DataPoint point in series.Points)
+                {
+                    xMin = Math.Min(xMin, point.XValue);
+                    xMax = Math.Max(xMax, point.XValue);
+                    yMax = Math.Max(yMax, point.YValues[0]);
+                }
+            if (xMin > xMax)
+                xMin = xMax = 0;
+            AxisX.Minimum = xMin;
+            AxisX.Maximum = xMax;
+            AxisY.Minimum = 0;
+            AxisY.Maximum = yMax > 0 ? yMax : 1;
+        }
+    }
+
+    public class ChartAreaCollection : Collection<ChartArea>
+    {
+        private Chart m_Chart;
+
+        internal ChartAreaCollection(Chart chart)
+        {
+            m_Chart = chart;
+        }
+
+        protected override void InsertItem(int index, ChartArea item)
+        {
+            item.m_Series = m_Chart.Series;
+            base.InsertItem(index, item);
         }
     }
 
     public class Chart : WebControl
     {
+        private static readonly Color[] BrightPastel = { Color.FromArgb(0x41, 0x8c, 0xf0), Color.FromArgb(0xfc, 0xb4, 0x41),
+            Color.FromArgb(0xe0, 0x40, 0x0a), Color.FromArgb(0x05, 0x64, 0x92), Color.FromArgb(0xbf, 0xbf, 0xbf),
+            Color.FromArgb(0x1a, 0x3b, 0x69), Color.FromArgb(0xff, 0xe3, 0x82), Color.FromArgb(0x12, 0x9c, 0xdd),
+            Color.FromArgb(0xca, 0x6b, 0x4b), Color.FromArgb(0x00, 0x5c, 0xdb) };
+        private static int m_Sequence;
+
         public Chart()
         {
             Series = new List<Series>();
-            ChartAreas = new List<ChartArea>();
+            ChartAreas = new ChartAreaCollection(this);
             Legends = new List<Legend>();
         }
 
@@ -177,7 +214,126 @@ namespace System.Web.UI.DataVisualization.Charting
         public AntiAliasingStyles AntiAliasing { get; set; }
         public ChartColorPalette Palette { get; set; }
         public List<Series> Series { get; private set; }
-        public List<ChartArea> ChartAreas { get; private set; }
+        public ChartAreaCollection ChartAreas { get; private set; }
         public List<Legend> Legends { get; private set; }
+
+        // Draws the chart into the PNG file that ImageLocation names (its #SEQ(max,minutes) part numbered) and renders
+        // an img tag for it
+        protected override void Render(HtmlTextWriter writer)
+        {
+            int width = (int)Width.Value, height = (int)Height.Value;
+            string location = System.Text.RegularExpressions.Regex.Replace(ImageLocation, @"#SEQ\((\d+),\d+\)", m =>
+                (System.Threading.Interlocked.Increment(ref m_Sequence) % int.Parse(m.Groups[1].Value) + 1).ToString("D6")) + ".png";
+            using (Bitmap bitmap = new Bitmap(width, height))
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                g.SmoothingMode = AntiAliasing == AntiAliasingStyles.All ? System.Drawing.Drawing2D.SmoothingMode.AntiAlias : System.Drawing.Drawing2D.SmoothingMode.None;
+                g.Clear(Color.White);
+                if (ChartAreas.Count > 0)
+                    Draw(g, ChartAreas[0], width, height);
+                bitmap.Save(Page.Server.MapPath(location), System.Drawing.Imaging.ImageFormat.Png);
+            }
+            writer.AddAttribute(HtmlTextWriterAttribute.Id, ClientID);
+            writer.AddAttribute(HtmlTextWriterAttribute.Src, ResolveClientUrl(location));
+            writer.AddAttribute(HtmlTextWriterAttribute.Width, width.ToString());
+            writer.AddAttribute(HtmlTextWriterAttribute.Height, height.ToString());
+            writer.AddAttribute(HtmlTextWriterAttribute.Alt, "");
+            writer.RenderBeginTag(HtmlTextWriterTag.Img);
+            writer.RenderEndTag();
+        }
+
+        private void Draw(Graphics g, ChartArea area, int width, int height)
+        {
+            using (Font font = new Font(FontFamily.GenericSansSerif, 8))
+            {
+                bool pie = Series.Count > 0 && Series[0].ChartType == SeriesChartType.Pie;
+                int legendWidth = Legends.Count > 0 ? 110 : 0;
+                Rectangle plot = new Rectangle(50, 10, width - 70 - legendWidth, height - 45);
+                for (int i = 0; i < Series.Count && legendWidth > 0; i++)
+                {
+                    g.FillRectangle(new SolidBrush(BrightPastel[i % BrightPastel.Length]), width - legendWidth, 14 + i * 16, 10, 10);
+                    g.DrawString(Series[i].LegendText, font, Brushes.Black, width - legendWidth + 14, 12 + i * 16);
+                }
+                if (pie)
+                {
+                    DrawPie(g, font, Series[0], new Rectangle(width / 2 - height / 3, height / 6, height * 2 / 3, height * 2 / 3));
+                    return;
+                }
+                if (area.AxisY.Maximum <= area.AxisY.Minimum)
+                    area.RecalculateAxesScale();
+                using (Pen axisPen = new Pen(area.AxisX.LineColor.IsEmpty ? Color.Gray : area.AxisX.LineColor))
+                    g.DrawRectangle(axisPen, plot);
+                g.DrawString(area.AxisY.Maximum.ToString("N0"), font, Brushes.Black, 2, plot.Top);
+                g.DrawString("0", font, Brushes.Black, 2, plot.Bottom - 12);
+                for (int i = 0; i < Series.Count; i++)
+                {
+                    Color color = BrightPastel[i % BrightPastel.Length];
+                    if (Series[i].ChartType == SeriesChartType.Line)
+                        DrawLine(g, font, area, Series[i], plot, color, i == 0);
+                    else
+                        DrawBars(g, font, area, Series[i], plot, color);
+                }
+            }
+        }
+
+        private static float Scale(double value, double min, double max, float from, float length)
+        {
+            return max > min ? from + (float)((value - min) / (max - min) * length) : from + length / 2;
+        }
+
+        private static void DrawLine(Graphics g, Font font, ChartArea area, Series series, Rectangle plot, Color color, bool labels)
+        {
+            List<PointF> points = new List<PointF>();
+            foreach (DataPoint point in series.Points)
+                points.Add(new PointF(Scale(point.XValue, area.AxisX.Minimum, area.AxisX.Maximum, plot.Left, plot.Width),
+                                      Scale(point.YValues[0], area.AxisY.Minimum, area.AxisY.Maximum, plot.Bottom, -plot.Height)));
+            using (Pen pen = new Pen(color, Math.Max(1, series.BorderWidth)))
+                if (points.Count > 1)
+                    g.DrawLines(pen, points.ToArray());
+            double interval = area.AxisX.Interval > 0 ? area.AxisX.Interval : Math.Max(1, (area.AxisX.Maximum - area.AxisX.Minimum) / 6);
+            for (double x = area.AxisX.Minimum + area.AxisX.IntervalOffset; labels && x <= area.AxisX.Maximum; x += interval)
+            {
+                string text = series.XValueType == ChartValueType.DateTime ? DateTime.FromOADate(x).ToString(area.AxisX.LabelStyle.Format) : x.ToString();
+                g.DrawString(text, font, Brushes.Black, Scale(x, area.AxisX.Minimum, area.AxisX.Maximum, plot.Left, plot.Width) - 25, plot.Bottom + 4);
+            }
+        }
+
+        private static void DrawBars(Graphics g, Font font, ChartArea area, Series series, Rectangle plot, Color color)
+        {
+            int count = series.Points.Count;
+            for (int i = 0; i < count; i++)
+            {
+                DataPoint point = series.Points[i];
+                if (series.ChartType == SeriesChartType.Column)
+                {
+                    float slot = plot.Width / (float)count, top = Scale(point.YValues[0], area.AxisY.Minimum, area.AxisY.Maximum, plot.Bottom, -plot.Height);
+                    g.FillRectangle(new SolidBrush(color), plot.Left + i * slot + slot / 5, top, slot * 3 / 5, plot.Bottom - top);
+                    g.DrawString(point.AxisLabel, font, Brushes.Black, new RectangleF(plot.Left + i * slot, plot.Bottom + 2, slot, 28));
+                }
+                else
+                {
+                    float slot = plot.Height / (float)count, right = Scale(point.YValues[0], area.AxisY.Minimum, area.AxisY.Maximum, plot.Left, plot.Width);
+                    g.FillRectangle(new SolidBrush(color), plot.Left, plot.Top + i * slot + slot / 5, right - plot.Left, slot * 3 / 5);
+                    g.DrawString(point.AxisLabel, font, Brushes.Black, plot.Left + 4, plot.Top + i * slot);
+                }
+            }
+        }
+
+        private static void DrawPie(Graphics g, Font font, Series series, Rectangle bounds)
+        {
+            double total = 0;
+            foreach (DataPoint point in series.Points)
+                total += point.YValues[0];
+            float angle = -90;
+            for (int i = 0; i < series.Points.Count && total > 0; i++)
+            {
+                float sweep = (float)(series.Points[i].YValues[0] / total * 360);
+                g.FillPie(new SolidBrush(BrightPastel[i % BrightPastel.Length]), bounds, angle, sweep);
+                double middle = (angle + sweep / 2) * Math.PI / 180;
+                g.DrawString(series.Points[i].Label, font, Brushes.Black, bounds.Left + bounds.Width / 2 + (float)Math.Cos(middle) * (bounds.Width / 2 + 8) - 20,
+                             bounds.Top + bounds.Height / 2 + (float)Math.Sin(middle) * (bounds.Height / 2 + 8) - 6);
+                angle += sweep;
+            }
+        }
     }
 }

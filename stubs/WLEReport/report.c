@@ -1,4 +1,5 @@
 /* Stand-in for WLEReport.dll (see wlereport.h): report contents, computed from the profile's hits. */
+#define _GNU_SOURCE
 #include "wlereport.h"
 #include <stdio.h>
 #include <stdlib.h>
@@ -11,7 +12,9 @@
 #define UID_GOAL "B5BC5257-4128-453F-90DD-E9ABED8F14BA"
 #define UID_VISITOR_DETAILS "19A97460-108C-4E3B-B0D7-40DA08484285"
 
-enum { dDay, dVisitor, dPage, dFile, dGoal, dSite, dReferrer, dPhrase, dCountry };
+enum { dDay, dVisitor, dPage, dFile, dGoal, dSite, dReferrer, dPhrase, dCountry, dWeek, dMonth };
+enum { ctLine, ctMultiLine, ctBar, ctPie, ctHorizBar, ctMap };
+enum { axUsual, axAuto, axDate, axWeek, axMonth, axYear };
 enum { critPage = 1, critVisitor, critCountry, critReferrer, critSite, critPhrase };
 
 typedef struct {
@@ -43,6 +46,7 @@ typedef struct {
     const char *state;
     Buf *out;
     char dateFormat[64];
+    int firstDayOfWeek;
 } Report;
 
 typedef struct {
@@ -67,8 +71,8 @@ static void cmdi(Report *r, const char *name, long value)
     cmd(r, name, tmp);
 }
 
-/* Value of name in the [section] part of an INI-like state string; 0 where it has none */
-static long state_int(const char *state, const char *section, const char *name)
+/* The value of name in the [section] part of an INI-like state string; 0 where it has none */
+static const char *state_value(const char *state, const char *section, const char *name)
 {
     char head[128];
     const char *p, *end;
@@ -80,8 +84,14 @@ static long state_int(const char *state, const char *section, const char *name)
     end = strstr(p, "\n[");
     for (; p && *p && (!end || p < end); p = strchr(p, '\n') ? strchr(p, '\n') + 1 : 0)
         if (!strncmp(p, name, n) && p[n] == '=')
-            return atol(p + n + 1);
+            return p + n + 1;
     return 0;
+}
+
+static long state_int(const char *state, const char *section, const char *name)
+{
+    const char *value = state_value(state, section, name);
+    return value ? atol(value) : 0;
 }
 
 static void civil(int day, int *y, int *m, int *d)
@@ -115,12 +125,18 @@ static void format_day(Report *r, int day, char *out, size_t size)
 
 /*---------------------------------------------------------------------------*/
 /* The key of hit h in dimension dim, into key; returns 0 where the hit has none */
-static int hit_key(const Hit *h, int dim, char *key, size_t size)
+static int hit_key(Report *r, const Hit *h, int dim, char *key, size_t size)
 {
     const char *p, *q;
     size_t n;
+    int y, m, d;
     switch (dim) {
     case dDay: snprintf(key, size, "%08d", h->day); return 1;
+    case dWeek: snprintf(key, size, "%08d", h->day - (h->day + 6 - r->firstDayOfWeek) % 7); return 1;
+    case dMonth:
+        civil(h->day, &y, &m, &d);
+        snprintf(key, size, "%08d", h->day - d + 1);
+        return 1;
     case dVisitor: snprintf(key, size, "%s", h->visitor); return 1;
     case dPage: snprintf(key, size, "%s", h->page); return 1;
     case dFile: snprintf(key, size, "%s", h->page); return !strncmp(h->page, "/download/", 10);
@@ -158,9 +174,9 @@ static Group *group_hits(Report *r, int dim, int dim2, int filterDim, const char
     int i, j, k, n = 0;
     for (i = 0; i < r->s->hitCount && !r->s->cancelled; i++) {
         const Hit *h = &r->s->hits[i];
-        if (!hit_in_range(r, h) || !hit_key(h, dim, key, sizeof key))
+        if (!hit_in_range(r, h) || !hit_key(r, h, dim, key, sizeof key))
             continue;
-        if (filterKey && (!hit_key(h, filterDim, key2, sizeof key2) || strcmp(key2, filterKey)))
+        if (filterKey && (!hit_key(r, h, filterDim, key2, sizeof key2) || strcmp(key2, filterKey)))
             continue;
         for (j = 0; j < n && strcmp(groups[j].key, key); j++)
             ;
@@ -171,7 +187,7 @@ static Group *group_hits(Report *r, int dim, int dim2, int filterDim, const char
             n++;
         }
         groups[j].hits++;
-        hit_key(h, dim2, key2, sizeof key2);
+        hit_key(r, h, dim2, key2, sizeof key2);
         for (k = 0; k < groups[j].seenCount && strcmp(groups[j].seen[k], key2); k++)
             ;
         if (k == groups[j].seenCount) {
@@ -197,12 +213,10 @@ static void free_groups(Group *groups, int count)
     free(groups);
 }
 
-static int g_sortColumn;
-
-static int compare_groups(const void *a, const void *b)
+static int compare_groups(const void *a, const void *b, void *sortColumn)
 {
     const Group *x = a, *y = b;
-    int c, column = abs(g_sortColumn);
+    int c, column = abs(*(int *)sortColumn);
     if (column == 2)
         c = x->hits - y->hits;
     else if (column == 3)
@@ -211,7 +225,7 @@ static int compare_groups(const void *a, const void *b)
         c = strcmp(x->key, y->key);
     if (c == 0)
         c = strcmp(x->key, y->key);
-    return g_sortColumn < 0 ? -c : c;
+    return *(int *)sortColumn < 0 ? -c : c;
 }
 
 /*---------------------------------------------------------------------------*/
@@ -272,8 +286,7 @@ static void group_table(Report *r, const Section *sec, const char *tableUID, con
         page = 1;
     if (page > pages)
         page = pages;
-    g_sortColumn = sort;
-    qsort(groups, count, sizeof(Group), compare_groups);
+    qsort_r(groups, count, sizeof(Group), compare_groups, &sort);
     for (i = 0; i < count; i++) {
         total += groups[i].hits;
         if (groups[i].hits > maxHits)
@@ -319,11 +332,10 @@ static void sites_table(Report *r, const Section *sec, int top)
 {
     Buf row = {0};
     Group *sites, *urls;
-    int count, urlCount, i, j, perPage, pages, page, first, last;
+    int count, urlCount, i, j, perPage, pages, page, first, last, byHits = -2;
     char site[1024];
     sites = group_hits(r, dSite, dVisitor, 0, 0, &count);
-    g_sortColumn = -2;
-    qsort(sites, count, sizeof(Group), compare_groups);
+    qsort_r(sites, count, sizeof(Group), compare_groups, &byHits);
     perPage = top > 0 ? top : (int)state_int(r->state, sec->uid, "TableItemsPerPage");
     if (perPage <= 0)
         perPage = 10;
@@ -349,7 +361,7 @@ static void sites_table(Report *r, const Section *sec, int top)
         cmd(r, "TableSolidRow", row.data);
         snprintf(site, sizeof site, "%s", sites[i].key);
         urls = group_hits(r, dReferrer, dVisitor, dSite, site, &urlCount);
-        qsort(urls, urlCount, sizeof(Group), compare_groups);
+        qsort_r(urls, urlCount, sizeof(Group), compare_groups, &byHits);
         for (j = 0; j < urlCount; j++) {
             row.len = 0;
             key_cell(r, sec, urls[j].key, dReferrer, &row);
@@ -390,6 +402,132 @@ static void visitor_hits_table(Report *r, const char *visitor)
 }
 
 /*---------------------------------------------------------------------------*/
+static void chart_begin(Report *r, const char *uid, const char *title, int type, const char *info, int axisType,
+                        const char *xName, const char *yName, int legend)
+{
+    cmd(r, "ChartBegin", "");
+    cmd(r, "UID", uid);
+    cmd(r, "ChartTitle", title);
+    cmdi(r, "ChartType", type);
+    cmd(r, "ChartInfo", info);
+    cmdi(r, "Chart3D", 0);
+    cmd(r, "ChartXAxisName", xName);
+    cmd(r, "ChartYAxisName", yName);
+    cmdi(r, "ChartXAxisType", axisType);
+    cmdi(r, "ChartShowLegend", legend);
+    cmdi(r, "ChartVertXLabels", 0);
+    cmdi(r, "ChartTruncateType", 0);
+    cmd(r, "ChartDateFormat", r->dateFormat);
+    cmd(r, "ChartDecimalSep", ".");
+    cmd(r, "ChartThousandSep", ",");
+}
+
+static void chart_series(Report *r, const char *name)
+{
+    cmd(r, "ChartSeriesBegin", "");
+    cmd(r, "ChartSeriesName", name);
+    cmdi(r, "ChartSeriesColor", 0);
+}
+
+static void chart_point(Report *r, long x, long y, const char *text)
+{
+    cmd(r, "ChartPointBegin", "");
+    cmdi(r, "ChartPointX", x);
+    cmdi(r, "ChartPointY", y);
+    cmd(r, "ChartPointText", text);
+    cmdi(r, "ChartPointColor", 0);
+    cmd(r, "ChartPointEnd", "");
+}
+
+/* Hits and visitors of each day, week or month of the range (the state's ActivityChartMode) whose key in filterDim is filterKey */
+static void activity_chart(Report *r, const char *uid, int filterDim, const char *filterKey)
+{
+    const char *mode = state_value(r->state, "*", "ActivityChartMode");
+    int dim = mode && !strncmp(mode, "weekly", 6) ? dWeek : mode && !strncmp(mode, "monthly", 7) ? dMonth : dDay;
+    int count, i, series, day, y, m, d;
+    Group *groups = group_hits(r, dim, dVisitor, filterDim, filterKey, &count);
+    Hit first = { 0 };
+    char key[16];
+    chart_begin(r, uid, dim == dWeek ? "Weekly Activity" : dim == dMonth ? "Monthly Activity" : "Daily Activity", ctLine,
+                "SwitchableDailyActivity=1", dim == dWeek ? axWeek : dim == dMonth ? axMonth : axDate, "Date", "Hits", 1);
+    for (series = 0; series < 2; series++) {
+        chart_series(r, series ? "Visitors" : "Hits");
+        first.day = r->startDay;
+        hit_key(r, &first, dim, key, sizeof key);
+        for (day = atoi(key); day <= r->endDay; ) {
+            snprintf(key, sizeof key, "%08d", day);
+            for (i = 0; i < count && strcmp(groups[i].key, key); i++)
+                ;
+            chart_point(r, day, i < count ? (series ? groups[i].count2 : groups[i].hits) : 0, "");
+            civil(day, &y, &m, &d);
+            day += dim == dWeek ? 7 : dim == dMonth ? (m == 2 ? (y % 4 == 0 && (y % 100 != 0 || y % 400 == 0) ? 29 : 28) :
+                                                        (m == 4 || m == 6 || m == 9 || m == 11) ? 30 : 31) : 1;
+        }
+    }
+    cmd(r, "ChartEnd", "");
+    free_groups(groups, count);
+}
+
+/* The top ten groups of a section as a chart of the given type; a map takes the countries' two-letter codes */
+static void top_chart(Report *r, const Section *sec, int type, const char *info)
+{
+    Group *groups;
+    int count, i, byHits = -2;
+    char text[1100];
+    Buf cell = {0};
+    groups = group_hits(r, sec->dim, dVisitor, 0, 0, &count);
+    qsort_r(groups, count, sizeof(Group), compare_groups, &byHits);
+    if (type != ctMap && count > 10)
+        count = 10;
+    chart_begin(r, sec->uid, sec->title, type, info, axAuto, sec->keyName, "Hits", 0);
+    chart_series(r, "Hits");
+    for (i = 0; i < count; i++) {
+        snprintf(text, sizeof text, "%s", groups[i].key);
+        if (sec->dim == dCountry) {
+            cell.len = 0;
+            key_cell(r, sec, groups[i].key, dCountry, &cell);
+            sscanf(cell.data, "<link text=\"%1099[^\"]", text);
+        }
+        if (type == ctMap)
+            chart_point(r, groups[i].key[0] * 256 + groups[i].key[1], groups[i].hits, text);
+        else if (type == ctHorizBar)
+            chart_point(r, groups[i].hits, i + 1, text);
+        else
+            chart_point(r, i + 1, groups[i].hits, text);
+    }
+    cmd(r, "ChartEnd", "");
+    free(cell.data);
+    free_groups(groups, count);
+}
+
+/* The chart of a section: the countries as a map followed by its fallback chart while maps are shown */
+static void section_chart(Report *r, const Section *sec)
+{
+    const char *all = state_value(r->state, "*", "ChartShowMap"), *mine = state_value(r->state, sec->uid, "ChartShowMap");
+    switch (sec->dim) {
+    case dDay:
+        activity_chart(r, sec->uid, 0, 0);
+        break;
+    case dCountry:
+        if (all && atoi(all) && (!mine || atoi(mine))) {
+            top_chart(r, sec, ctMap, "MapSupported=1\nChartSupported=1\nShowMap=1");
+            top_chart(r, sec, ctPie, "MapFallback=1");
+        } else
+            top_chart(r, sec, ctPie, "MapSupported=1\nChartSupported=1\nShowMap=0");
+        break;
+    case dVisitor:
+        top_chart(r, sec, ctPie, "ChartSupported=1");
+        break;
+    case dSite:
+        top_chart(r, sec, ctHorizBar, "ChartSupported=1");
+        break;
+    case dPage: case dFile: case dGoal:
+        top_chart(r, sec, ctBar, "ChartSupported=1");
+        break;
+    }
+}
+
+/*---------------------------------------------------------------------------*/
 static const Section *find_section(const char *uid)
 {
     int i;
@@ -401,6 +539,10 @@ static const Section *find_section(const char *uid)
 
 static void section_report(Report *r, const Section *sec, int top)
 {
+    if (top <= 0 || sec->dim == dDay || sec->dim == dCountry)
+        section_chart(r, sec);
+    if (top > 0 && (sec->dim == dDay || sec->dim == dCountry))
+        return;
     if (sec->dim == dSite)
         sites_table(r, sec, top);
     else
@@ -428,6 +570,7 @@ static void item_report(Report *r, const char *uid, const char *item)
     header(r, title, 0);
     cmd(r, "UID", uid);
     snprintf(tableUID, sizeof tableUID, "%s-Daily", uid);
+    activity_chart(r, tableUID, dim, item);
     group_table(r, sec, tableUID, "Daily Hits", "Date", dDay, dim, item, 0);
     if (dim == dFile || dim == dGoal) {
         snprintf(tableUID, sizeof tableUID, "%s-Visitors", uid);
@@ -439,7 +582,10 @@ static void item_report(Report *r, const char *uid, const char *item)
 int report_create(Session *s, const char *uid, const char *item, int startDay, int endDay, const char *state, Buf *out, int csv)
 {
     Report r = { s, startDay, endDay, state, out };
+    char firstDay[16];
     setting("DateFormat", r.dateFormat, sizeof r.dateFormat);
+    setting("FirstDayOfWeek", firstDay, sizeof firstDay);
+    r.firstDayOfWeek = atoi(firstDay);
     char uids[1024], *one, *save;
     const Section *sec;
     int i, found = 0;

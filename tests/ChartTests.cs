@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace WLEWebApp.Tests
+{
+    [Collection("Site")]
+    public class ChartTests
+    {
+        private const string Tree = "ctl00$mainContentPlaceHolder$contentsTreeView";
+        private readonly SiteFixture m_Site;
+
+        public ChartTests(SiteFixture site)
+        {
+            m_Site = site;
+        }
+
+        private Browser OpenSection(string profile, string position)
+        {
+            Browser browser = new Browser(m_Site);
+            browser.SignIn("admin", "admin123");
+            browser.Get("ReportWebForm.aspx?id=" + profile);
+            browser.PostBack(Tree, "sel|" + position);
+            return browser;
+        }
+
+        // Hits per day of a profile's sample data, keyed by the day's date
+        private Dictionary<DateTime, int> DailyHits(string profile)
+        {
+            return File.ReadAllLines(Path.Combine(m_Site.DataDir, "profiles", profile, "hits.log"))
+                       .GroupBy(line => DateTime.ParseExact(line.Substring(0, 10), "yyyy-MM-dd", null))
+                       .ToDictionary(g => g.Key, g => g.Count());
+        }
+
+        [Fact]
+        public void HTML5ChartsCarryEngineValues()
+        {
+            Browser browser = OpenSection("shop", "1_0");
+            Dictionary<DateTime, int> hits = DailyHits("shop");
+            JsonElement chart = JsonDocument.Parse(Regex.Match(browser.Html, "AmCharts.makeChart\\(\"Chart1_Div\",(\\{.*?\\})\\);").Groups[1].Value).RootElement;
+            Assert.Equal("0", chart.GetProperty("graphs")[0].GetProperty("valueField").GetString());
+            JsonElement[] points = chart.GetProperty("dataProvider").EnumerateArray().ToArray();
+            Assert.Equal(7, points.Length);
+            foreach (JsonElement point in points)
+                Assert.Equal(hits[DateTime.ParseExact(point.GetProperty("c").GetString(), "MM/dd/yyyy", null)], point.GetProperty("0").GetDouble());
+            Assert.Contains("Files/amcharts/html5/serial.js", browser.Html);
+
+            browser = OpenSection("shop", "4_0");
+            JsonElement map = JsonDocument.Parse(Regex.Match(browser.Html, "AmCharts.makeChart\\(\"Chart1_Div\",(\\{.*?\\})\\);").Groups[1].Value).RootElement;
+            Assert.Equal("worldLow", map.GetProperty("dataProvider").GetProperty("map").GetString());
+            Assert.Contains(map.GetProperty("dataProvider").GetProperty("areas").EnumerateArray(), area => area.GetProperty("id").GetString() == "US");
+            Assert.DoesNotContain("Chart2_Div", browser.Html);
+            string html = browser.PostBack("reportUpdatePanel", Regex.Match(browser.Html, "(ChartMap-[0-9A-F_]+\\$)0").Groups[1].Value + "0");
+            JsonElement pie = JsonDocument.Parse(Regex.Match(html, "AmCharts.makeChart\\(\"Chart1_Div\",(\\{.*?\\})\\);").Groups[1].Value).RootElement;
+            Assert.Equal("pie", pie.GetProperty("type").GetString());
+            Assert.Equal("United States", pie.GetProperty("dataProvider")[0].GetProperty("title").GetString());
+        }
+
+        [Fact]
+        public void FlashChartsWriteXmlAndShowStaticFallback()
+        {
+            Browser browser = OpenSection("blog", "1_0");
+            Assert.Contains("swfobject.embedSWF(\"Files/amcharts/flash/amline.swf\", \"Chart1_FlDiv\"", browser.Html);
+            string flashVars = WebUtility.UrlDecode(Regex.Match(browser.Html, "FlashVars: \"([^\"]*)\"").Groups[1].Value);
+            string data = flashVars.Contains("chart_data=") ? flashVars.Substring(flashVars.IndexOf("chart_data=") + 11)
+                : File.ReadAllText(Path.Combine(SiteFixture.Root, "src", Regex.Match(flashVars, "data_file=([^?&]*)").Groups[1].Value));
+            Dictionary<DateTime, int> hits = DailyHits("blog");
+            DateTime last = hits.Keys.Max();
+            Assert.Contains(">" + hits[last] + "<", data);
+            Assert.Matches("<div class=\"NoFlashInstalled\" style=\"display:none\">\\s*<img id=\"[^\"]*\" src=\"TempFiles/ChartPic_", browser.Html);
+        }
+
+        [Fact]
+        public void StaticChartsAfterFlashIsSwitchedOffDrawEngineValues()
+        {
+            Browser browser = OpenSection("blog", "2_0");
+            string html = browser.PostBack("reportUpdatePanel", "FlashCharts$0");
+            Assert.DoesNotContain("embedSWF", html);
+            int[] hits = Regex.Matches(html, "<td class=\"TableCell\">(\\d+)</td><td class=\"TableChartBarCell\">").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+            string src = Regex.Match(html, "<img id=\"[^\"]*\" src=\"(TempFiles/ChartPic_[^\"]*\\.png)\" width=\"900\" height=\"315\"").Groups[1].Value;
+            PngImage png = new PngImage(browser.GetBytes(src));
+
+            // the columns, left to right, at the foot of the plot area: their heights follow the top pages' hits
+            int bottom = png.Height - 37, color = 0x418cf0;
+            List<int> heights = new List<int>();
+            for (int x = 1; x < png.Width; x++)
+                if (png.Rgb(x, bottom) == color && png.Rgb(x - 1, bottom) != color)
+                {
+                    int y = bottom;
+                    while (png.Rgb(x + 2, y - 1) == color)
+                        y--;
+                    heights.Add(bottom - y);
+                }
+            Assert.Equal(Math.Min(10, hits.Length), heights.Count);
+            for (int i = 0; i < heights.Count; i++)
+                Assert.InRange(heights[i], heights[0] * hits[i] / hits[0] - 3, heights[0] * hits[i] / hits[0] + 3);
+        }
+    }
+}
