@@ -1,4 +1,4 @@
-<%@ Page Language="C#" AutoEventWireup="true" Inherits="Jaltavan.WLEWebApp.ReportExport" %>
+<%@ Page Language="C#" AutoEventWireup="true" Inherits="Jaltavan.WLEWebApp.ReportExport" EnableEventValidation="false" %>
 <!DOCTYPE html>
 <html>
 <head runat="server">

@@ -1,4 +1,6 @@
-<%@ Page Language="C#" MasterPageFile="~/MainWebForm.Master" AutoEventWireup="true" Inherits="Jaltavan.WLEWebApp.ReportWebForm" %>
+<%@ Page Language="C#" MasterPageFile="~/MainWebForm.Master" AutoEventWireup="true" Inherits="Jaltavan.WLEWebApp.ReportWebForm" EnableEventValidation="false" %>
+<%-- No event validation here and in ReportExport.aspx: Mono's LosFormatter(bool, string), which this page and ReportState
+     use, overwrites the validation key, so the field would not be read back after another report or export --%>
 <%@ Import Namespace="System.Linq" %>
 <%@ Register Src="~/Files/FilterControl.ascx" TagPrefix="wle" TagName="FilterControl" %>
 <asp:Content ID="headContent" ContentPlaceHolderID="headContentPlaceHolder" runat="server">
@@ -65,6 +67,9 @@
                             <asp:Label ID="reportErrorLabel" runat="server" CssClass="ErrorMessage" />
                         </asp:Panel>
                     </ContentTemplate>
+                    <Triggers>
+                        <asp:AsyncPostBackTrigger ControlID="contentsTreeView" />
+                    </Triggers>
                 </wle:UpdatePanel>
             </td>
         </tr>

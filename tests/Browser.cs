@@ -44,6 +44,16 @@ namespace WLEWebApp.Tests
             return Send(PostRequest(fields, path));
         }
 
+        // Posts the page's form to another page, as the export buttons do; the response's body
+        public byte[] PostForm(string path)
+        {
+            Response = m_Client.SendAsync(PostRequest(new Dictionary<string, string>(), path)).Result;
+            byte[] body = Response.Content.ReadAsByteArrayAsync().Result;
+            if (Response.Content.Headers.ContentType.MediaType == "text/html")
+                Html = System.Text.Encoding.UTF8.GetString(body);
+            return body;
+        }
+
         public string PostBack(string target, string argument)
         {
             return PostBack(new Dictionary<string, string>() { ["__EVENTTARGET"] = target, ["__EVENTARGUMENT"] = argument });

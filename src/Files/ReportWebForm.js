@@ -30,7 +30,23 @@ $(function () {
         var staticID = uniqueID.substr(uniqueID.lastIndexOf('$') + 1);
         return !document.getElementById(clientID) && document.getElementById(staticID) ? staticID : clientID;
     };
+    // a section chosen in the tree updates the report alone: show the choice in the tree
+    var treeChoice = null;
+    prm.add_beginRequest(function () {
+        var tree = document.getElementById('ctl00_mainContentPlaceHolder_contentsTreeView');
+        var argument = theForm.__EVENTARGUMENT.value;
+        treeChoice = tree && theForm.__EVENTTARGET.value == tree.id.replace(/_/g, '$') && argument.indexOf('sel|') == 0 ? argument.substr(4) : null;
+    });
     prm.add_pageLoaded(function (sender, args) {
+        if (treeChoice) {
+            var tree = $('#ctl00_mainContentPlaceHolder_contentsTreeView');
+            var position = treeChoice.indexOf('_') == -1 ? treeChoice + '_0' : treeChoice;
+            tree.find('a').removeClass('SelectedNode');
+            tree.find('span[id]').filter(function () { return /_\d+$/.test(this.id); }).hide();
+            $('#' + tree.attr('id') + '_' + position.split('_')[0]).show();
+            $('#' + tree.attr('id') + '_' + position + '_txt').addClass('SelectedNode');
+            treeChoice = null;
+        }
         for (var i = 0; i < prm._updatePanelIDs.length; i++)
             prm._updatePanelClientIDs[i] = prm._uniqueIDToClientID(prm._updatePanelIDs[i]);
         // "Scroll-<element id>$<its offset from the top of the window>": keep that element where it was on screen

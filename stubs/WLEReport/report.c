@@ -2,6 +2,7 @@
 #define _GNU_SOURCE
 #include "wlereport.h"
 #include <stdio.h>
+#include <fnmatch.h>
 #include <stdlib.h>
 #include <string.h>
 
@@ -41,12 +42,19 @@ static const char *g_countries[][2] = {
 };
 
 typedef struct {
+    int dim, match;
+    char value[256];
+} Filter;
+
+typedef struct {
     Session *s;
     int startDay, endDay;
     const char *state;
     Buf *out;
     char dateFormat[64];
     int firstDayOfWeek;
+    Filter filters[32];
+    int filterCount, matchAll;
 } Report;
 
 typedef struct {
@@ -161,9 +169,39 @@ static int hit_key(Report *r, const Hit *h, int dim, char *key, size_t size)
     return 0;
 }
 
+/* Whether hit h is in the report's date range and passes its filters, all of them or any */
 static int hit_in_range(Report *r, const Hit *h)
 {
-    return h->day >= r->startDay && h->day <= r->endDay;
+    char key[1024];
+    int i, matches = 0;
+    if (h->day < r->startDay || h->day > r->endDay)
+        return 0;
+    for (i = 0; i < r->filterCount; i++) {
+        if (!hit_key(r, h, r->filters[i].dim, key, sizeof key))
+            key[0] = 0;
+        matches += (fnmatch(r->filters[i].value, key, FNM_CASEFOLD) == 0) == r->filters[i].match;
+    }
+    return r->filterCount == 0 || (r->matchAll ? matches == r->filterCount : matches > 0);
+}
+
+/* The [Filters] part of the state: MatchAll=1|0 and Filter<n>=<criterion>;<1 matches, 0 doesn't>;<value> */
+static void parse_filters(Report *r)
+{
+    static const int dims[] = { 0, dPage, dVisitor, dCountry, dReferrer, dSite, dPhrase };
+    const char *p = strstr(r->state, "[Filters]\n");
+    int criterion, match, n;
+    r->matchAll = 1;
+    for (p = p ? p + 10 : 0; p && *p && *p != '['; p = strchr(p, '\n') ? strchr(p, '\n') + 1 : 0) {
+        if (!strncmp(p, "MatchAll=", 9))
+            r->matchAll = atoi(p + 9) != 0;
+        else if (!strncmp(p, "Filter", 6) && r->filterCount < 32 && sscanf(p, "Filter%*d=%d;%d;%n", &criterion, &match, &n) == 2 &&
+                 criterion >= critPage && criterion <= critPhrase) {
+            Filter *f = &r->filters[r->filterCount++];
+            f->dim = dims[criterion];
+            f->match = match != 0;
+            snprintf(f->value, sizeof f->value, "%.*s", (int)strcspn(p + n, "\n"), p + n);
+        }
+    }
 }
 
 /* Groups the hits in range whose key in filterDim is filterKey (every hit where filterKey is null) by dim */
@@ -579,13 +617,14 @@ static void item_report(Report *r, const char *uid, const char *item)
         visitor_hits_table(r, item);
 }
 
-int report_create(Session *s, const char *uid, const char *item, int startDay, int endDay, const char *state, Buf *out, int csv)
+int report_create(Session *s, const char *uid, const char *item, int startDay, int endDay, const char *state, Buf *out)
 {
     Report r = { s, startDay, endDay, state, out };
     char firstDay[16];
     setting("DateFormat", r.dateFormat, sizeof r.dateFormat);
     setting("FirstDayOfWeek", firstDay, sizeof firstDay);
     r.firstDayOfWeek = atoi(firstDay);
+    parse_filters(&r);
     char uids[1024], *one, *save;
     const Section *sec;
     int i, found = 0;
@@ -624,8 +663,146 @@ int report_table_list(Session *s, Buf *out)
     return errOK;
 }
 
+/* The filter criteria as the JavaScript literal that FilterControl_init takes */
 int report_filters(Session *s, Buf *out)
 {
-    buf_add(out, "[]");
+    static const char *names[] = { "", "Page", "Visitor", "Country", "Referrer", "Referring Site", "Search Phrase" };
+    int i, j;
+    char *name;
+    buf_add(out, "[");
+    for (i = critPage; i <= critPhrase; i++) {
+        name = translate("Strings", names[i]);
+        buf_addf(out, "%s{id:%d,name:'%s'", i > critPage ? "," : "", i, name);
+        free(name);
+        for (j = 0; i == critCountry && j < (int)(sizeof g_countries / sizeof g_countries[0]); j++) {
+            name = translate("Strings", g_countries[j][1]);
+            buf_addf(out, "%s{value:'%s',text:'%s'}", j ? "," : ",values:[", g_countries[j][0], name);
+            free(name);
+        }
+        buf_add(out, i == critCountry ? "]}" : "}");
+    }
+    buf_add(out, "]");
     return errOK;
+}
+
+/*---------------------------------------------------------------------------*/
+/* The text of a report cell: link tags give their text, <br> a space */
+static void cell_text(const char *cell, Buf *out)
+{
+    const char *p, *end;
+    for (p = cell; *p; ) {
+        if (!strncmp(p, "<link ", 6) && (end = strchr(p, '>')) != 0) {
+            const char *text = strstr(p, " text=\"");
+            if (text && text < end)
+                buf_addf(out, "%.*s", (int)strcspn(text + 7, "\""), text + 7);
+            p = end + 1;
+        } else if (!strncmp(p, "<br>", 4)) {
+            buf_add(out, " ");
+            p += 4;
+        } else {
+            buf_addf(out, "%c", *p);
+            p++;
+        }
+    }
+}
+
+static void pdf_object(Buf *pdf, long *offsets, int n, const char *text)
+{
+    offsets[n] = (long)pdf->len;
+    buf_addf(pdf, "%d 0 obj\n", n);
+    buf_add(pdf, text);
+    buf_add(pdf, "\nendobj\n");
+}
+
+/* A PDF of lines: Helvetica, sixty lines a page */
+static void write_pdf(char **lines, int count, Buf *out)
+{
+    int pages = count ? (count + 59) / 60 : 1, page, i, objects = 3 + pages * 2;
+    long *offsets = calloc(objects + 1, sizeof(long));
+    Buf obj = {0};
+    const char *c;
+    buf_add(out, "%PDF-1.4\n");
+    pdf_object(out, offsets, 1, "<< /Type /Catalog /Pages 2 0 R >>");
+    buf_add(&obj, "<< /Type /Pages /Kids [");
+    for (page = 0; page < pages; page++)
+        buf_addf(&obj, "%d 0 R ", 4 + page * 2);
+    buf_addf(&obj, "] /Count %d >>", pages);
+    pdf_object(out, offsets, 2, obj.data);
+    pdf_object(out, offsets, 3, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+    for (page = 0; page < pages; page++) {
+        Buf content = {0};
+        buf_add(&content, "BT /F1 9 Tf 40 800 Td 12 TL\n");
+        for (i = page * 60; i < count && i < page * 60 + 60; i++) {
+            buf_add(&content, "(");
+            for (c = lines[i]; *c; c++)
+                buf_addf(&content, *c == '(' || *c == ')' || *c == '\\' ? "\\%c" : "%c", *c);
+            buf_add(&content, ") '\n");
+        }
+        buf_add(&content, "ET");
+        obj.len = 0;
+        buf_addf(&obj, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents %d 0 R >>", 5 + page * 2);
+        pdf_object(out, offsets, 4 + page * 2, obj.data);
+        obj.len = 0;
+        buf_addf(&obj, "<< /Length %d >>\nstream\n", (int)content.len + 1);
+        buf_add(&obj, content.data);
+        buf_add(&obj, "\nendstream");
+        pdf_object(out, offsets, 5 + page * 2, obj.data);
+        free(content.data);
+    }
+    i = (int)out->len;
+    buf_addf(out, "xref\n0 %d\n0000000000 65535 f \n", objects + 1);
+    for (page = 1; page <= objects; page++)
+        buf_addf(out, "%010ld 00000 n \n", offsets[page]);
+    buf_addf(out, "trailer\n<< /Size %d /Root 1 0 R >>\nstartxref\n%d\n%%%%EOF\n", objects + 1, i);
+    free(obj.data);
+    free(offsets);
+}
+
+/* The text of a report's commands: its titles and table rows, as CSV or as a PDF */
+void report_export(char *commands, int pdf, Buf *out)
+{
+    char *record, *save, *value, *cell, *cellSave, **lines = 0;
+    int count = 0, first;
+    Buf line = {0};
+    for (record = strtok_r(commands, "\x1e", &save); record; record = strtok_r(0, "\x1e", &save)) {
+        if (!(value = strchr(record, '\x1f')))
+            continue;
+        *value++ = 0;
+        line.len = 0;
+        buf_add(&line, "");
+        if (!strcmp(record, "SectionTitle") || !strcmp(record, "TableTitle"))
+            cell_text(value, &line);
+        else if (!strncmp(record, "TableRow", 8) || !strcmp(record, "TableTitleRow") || !strcmp(record, "TableSummaryRow") ||
+                 !strcmp(record, "TableSolidRow")) {
+            first = 1;
+            for (cell = strtok_r(value, "\t", &cellSave); cell; cell = strtok_r(0, "\t", &cellSave)) {
+                Buf text = {0};
+                if (!strncmp(cell, "\x01" "Chart\x01", 7))
+                    continue;
+                cell_text(cell, &text);
+                buf_add(&line, first ? "" : pdf ? "   " : ",");
+                if (!pdf && text.data && strpbrk(text.data, ",\"")) {
+                    buf_add(&line, "\"");
+                    for (cell = text.data; *cell; cell++)
+                        buf_addf(&line, *cell == '"' ? "\"\"" : "%c", *cell);
+                    buf_add(&line, "\"");
+                } else
+                    buf_add(&line, text.data ? text.data : "");
+                first = 0;
+                free(text.data);
+            }
+        } else
+            continue;
+        lines = realloc(lines, sizeof(char *) * (count + 1));
+        lines[count++] = strdup(line.data);
+    }
+    if (pdf)
+        write_pdf(lines, count, out);
+    for (first = 0; first < count; first++) {
+        if (!pdf)
+            buf_addf(out, "%s\r\n", lines[first]);
+        free(lines[first]);
+    }
+    free(lines);
+    free(line.data);
 }

@@ -271,6 +271,11 @@ static char *lookup(const char *section, const char *key, const char *fallback)
     return result ? result : dupstr(fallback ? fallback : "");
 }
 
+char *translate(const char *section, const char *key)
+{
+    return lookup(section, key, key);
+}
+
 int TranslateString(const char *st, const char *unused, int unused2, char **result)
 {
     *result = lookup("Strings", st, st);
@@ -438,11 +443,11 @@ int GetAvailableFilters(Session *s, int unused, char **result)
     return err;
 }
 
-static int run_report(Session *s, const char *uid, const char *item, double start, double end, const char *state, Buf *out, int csv)
+static int run_report(Session *s, const char *uid, const char *item, double start, double end, const char *state, Buf *out)
 {
     int err;
     s->cancelled = 0;
-    err = report_create(s, uid ? uid : "", item ? item : "", (int)start, (int)end, state ? state : "", out, csv);
+    err = report_create(s, uid ? uid : "", item ? item : "", (int)start, (int)end, state ? state : "", out);
     return s->cancelled ? errAnotherError : err;
 }
 
@@ -450,7 +455,7 @@ int CreateReport(Session *s, const char *unused, const char *uid, const char *it
                  const char *state, char **result)
 {
     Buf b = {0};
-    int err = run_report(s, uid, item, start, end, state, &b, 0);
+    int err = run_report(s, uid, item, start, end, state, &b);
     *result = take(&b);
     return err;
 }
@@ -458,19 +463,22 @@ int CreateReport(Session *s, const char *unused, const char *uid, const char *it
 int ExportReport(Session *s, const char *fileName, const char *uid, const char *item, double start, double end,
                  const char *state, char **result)
 {
-    Buf b = {0};
-    int err = run_report(s, uid, item, start, end, state, &b, 1);
+    Buf b = {0}, text = {0};
+    size_t n = fileName ? strlen(fileName) : 0;
+    int err = run_report(s, uid, item, start, end, state, &b);
     *result = 0;
     if (err == errOK) {
-        FILE *f = fopen(fileName, "w");
+        FILE *f = fopen(fileName, "wb");
+        report_export(take(&b), n > 4 && !strcasecmp(fileName + n - 4, ".pdf"), &text);
         if (!f)
             err = errAnotherError;
         else {
-            fputs(take(&b), f);
+            fwrite(take(&text), 1, text.len, f);
             fclose(f);
         }
     }
     free(b.data);
+    free(text.data);
     return err;
 }
 

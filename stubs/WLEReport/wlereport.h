@@ -44,6 +44,10 @@ void setting(const char *name, char *value, size_t size);
 /* report.c */
 int report_table_list(Session *s, Buf *out);
 int report_filters(Session *s, Buf *out);
-int report_create(Session *s, const char *uid, const char *item, int startDay, int endDay, const char *state, Buf *out, int csv);
+int report_create(Session *s, const char *uid, const char *item, int startDay, int endDay, const char *state, Buf *out);
+void report_export(char *commands, int pdf, Buf *out);
+
+/* wlereport.c: the translation of key in a section of the language file, or key itself; the caller frees it */
+char *translate(const char *section, const char *key);
 
 #endif
