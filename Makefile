@@ -7,11 +7,18 @@ all: site native client
 site:
 	dotnet build WLEWebApp.csproj -nologo -v q
 
-native: $(BIN)/WLEReport.dll $(BIN)/libkernel32.so
+DATA = stubs/WLEReport/data
+
+native: $(BIN)/WLEReport.dll $(BIN)/libkernel32.so $(DATA)/profiles/large/hits.log
+
+$(DATA)/profiles/large/hits.log: stubs/WLEReport/large_profile.c
+	mkdir -p $(DATA)/profiles/large
+	gcc -O2 -o $(BIN)/large_profile $<
+	$(BIN)/large_profile $@
 
 $(BIN)/WLEReport.dll: stubs/WLEReport/*.c stubs/WLEReport/*.h
 	mkdir -p $(BIN)
-	gcc -O2 -Wall -Wno-format-truncation -shared -fPIC -o $@ stubs/WLEReport/*.c -lpthread
+	gcc -O2 -Wall -Wno-format-truncation -shared -fPIC -o $@ stubs/WLEReport/wlereport.c stubs/WLEReport/report.c -lpthread
 
 $(BIN)/libkernel32.so: stubs/kernel32/kernel32.c
 	mkdir -p $(BIN)

@@ -26,6 +26,7 @@ http {
     server {
         listen 127.0.0.1:$port;
         root $root/src;
+        charset utf-8;
         # "/" and the index page that Mono's FormsAuthentication.GetRedirectUrl names serve the profile list
         location ~ ^/(index\.aspx)?$ { rewrite ^ /ProfileListWebForm.aspx last; }
         location / {

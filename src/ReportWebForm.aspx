@@ -1,4 +1,4 @@
-<%@ Page Language="C#" MasterPageFile="~/MainWebForm.Master" AutoEventWireup="true" Inherits="Jaltavan.WLEWebApp.ReportWebForm" EnableEventValidation="false" %>
+<%@ Page Language="C#" MasterPageFile="~/MainWebForm.Master" AutoEventWireup="true" Inherits="Jaltavan.WLEWebApp.ReportWebForm" EnableEventValidation="false" EnableSessionState="ReadOnly" %>
 <%-- No event validation here and in ReportExport.aspx: Mono's LosFormatter(bool, string), which this page and ReportState
      use, overwrites the validation key, so the field would not be read back after another report or export --%>
 <%@ Import Namespace="System.Linq" %>

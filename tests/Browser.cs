@@ -9,7 +9,7 @@ namespace WLEWebApp.Tests
     // A user's browser: keeps cookies, follows redirects, posts forms back with their hidden fields
     public class Browser
     {
-        private readonly HttpClient m_Client;
+        public HttpClient Client { get; }
         private readonly string m_BaseUrl;
 
         public CookieContainer Cookies { get; } = new CookieContainer();
@@ -25,7 +25,7 @@ namespace WLEWebApp.Tests
         public Browser(SiteFixture site)
         {
             m_BaseUrl = site.BaseUrl;
-            m_Client = new HttpClient(new HttpClientHandler() { CookieContainer = Cookies });
+            Client = new HttpClient(new HttpClientHandler() { CookieContainer = Cookies });
         }
 
         public string Get(string path)
@@ -35,7 +35,7 @@ namespace WLEWebApp.Tests
 
         public byte[] GetBytes(string path)
         {
-            return m_Client.GetByteArrayAsync(m_BaseUrl + path).Result;
+            return Client.GetByteArrayAsync(m_BaseUrl + path).Result;
         }
 
         // Posts the current page's form back: its fields, then the given fields
@@ -47,7 +47,7 @@ namespace WLEWebApp.Tests
         // Posts the page's form to another page, as the export buttons do; the response's body
         public byte[] PostForm(string path)
         {
-            Response = m_Client.SendAsync(PostRequest(new Dictionary<string, string>(), path)).Result;
+            Response = Client.SendAsync(PostRequest(new Dictionary<string, string>(), path)).Result;
             byte[] body = Response.Content.ReadAsByteArrayAsync().Result;
             if (Response.Content.Headers.ContentType.MediaType == "text/html")
                 Html = System.Text.Encoding.UTF8.GetString(body);
@@ -70,7 +70,7 @@ namespace WLEWebApp.Tests
                 ["__ASYNCPOST"] = "true"
             }, null);
             request.Headers.Add("X-MicrosoftAjax", "Delta=true");
-            Response = m_Client.SendAsync(request).Result;
+            Response = Client.SendAsync(request).Result;
             string delta = Response.Content.ReadAsStringAsync().Result;
             Panels.Clear();
             DataItems.Clear();
@@ -140,7 +140,7 @@ namespace WLEWebApp.Tests
 
         private string Send(HttpRequestMessage request)
         {
-            Response = m_Client.SendAsync(request).Result;
+            Response = Client.SendAsync(request).Result;
             Url = Response.RequestMessage.RequestUri.ToString();
             Html = Response.Content.ReadAsStringAsync().Result;
             Fields = InputFields(Html);

@@ -72,6 +72,14 @@ static void cmd(Report *r, const char *name, const char *value)
     buf_add(r->out, "\x1e");
 }
 
+/* A command whose value is the translation of text */
+static void cmdt(Report *r, const char *name, const char *text)
+{
+    char *translated = translate("Strings", text);
+    cmd(r, name, translated);
+    free(translated);
+}
+
 static void cmdi(Report *r, const char *name, long value)
 {
     char tmp[32];
@@ -281,7 +289,11 @@ static void key_cell(Report *r, const Section *sec, const char *key, int dim, Bu
         snprintf(text, sizeof text, "%s", key);
         for (i = 0; i < (int)(sizeof g_countries / sizeof g_countries[0]); i++)
             if (!strcmp(g_countries[i][0], key))
-                snprintf(text, sizeof text, "%s", g_countries[i][1]);
+            {
+                char *name = translate("Strings", g_countries[i][1]);
+                snprintf(text, sizeof text, "%s", name);
+                free(name);
+            }
         buf_addf(b, "<link text=\"%s\" trackeditem=\"%s\" filter=\"%d;%s\">", text, key, critCountry, key);
         return;
     case dVisitor:
@@ -333,7 +345,7 @@ static void group_table(Report *r, const Section *sec, const char *tableUID, con
 
     cmd(r, "TableBegin", "");
     cmd(r, "UID", tableUID);
-    cmd(r, "TableTitle", title);
+    cmdt(r, "TableTitle", title);
     cmdi(r, "TableColumnCount", 4);
     cmd(r, "TableWidths", "60%\t15%\t\t15%");
     buf_addf(&row, "SortableColumns=%d\nSortColumn=%d", top > 0 ? 0 : 14, sort);
@@ -347,7 +359,14 @@ static void group_table(Report *r, const Section *sec, const char *tableUID, con
     buf_addf(&row, "Column=2\nMaxChartValue=%d", maxHits);
     cmd(r, "TableInlineChartInfo", row.data);
     row.len = 0;
-    buf_addf(&row, "%s\tHits\t\x01" "Chart\x01\t%s", keyName, dim == dVisitor ? "Pages" : "Visitors");
+    {
+        char *key = translate("Strings", keyName), *hits = translate("Strings", "Hits");
+        char *other = translate("Strings", dim == dVisitor ? "Pages" : "Visitors");
+        buf_addf(&row, "%s\t%s\t\x01" "Chart\x01\t%s", key, hits, other);
+        free(key);
+        free(hits);
+        free(other);
+    }
     cmd(r, "TableTitleRow", row.data);
     first = (page - 1) * perPage;
     last = first + perPage < count ? first + perPage : count;
@@ -358,7 +377,11 @@ static void group_table(Report *r, const Section *sec, const char *tableUID, con
         cmd(r, (i - first) % 2 ? "TableRow2" : "TableRow1", row.data);
     }
     row.len = 0;
-    buf_addf(&row, "Total\t%d\t\x01" "Chart\x01\t", total);
+    {
+        char *totalName = translate("Strings", "Total");
+        buf_addf(&row, "%s\t%d\t\x01" "Chart\x01\t", totalName, total);
+        free(totalName);
+    }
     cmd(r, "TableSummaryRow", row.data);
     cmd(r, "TableEnd", "");
     free(row.data);
@@ -382,7 +405,7 @@ static void sites_table(Report *r, const Section *sec, int top)
     page = page < 1 ? 1 : page > pages ? pages : page;
     cmd(r, "TableBegin", "");
     cmd(r, "UID", sec->uid);
-    cmd(r, "TableTitle", sec->title);
+    cmdt(r, "TableTitle", sec->title);
     cmdi(r, "TableColumnCount", 3);
     cmd(r, "TableWidths", "70%\t15%\t15%");
     cmd(r, "TableSortingInfo", "SortableColumns=0\nSortColumn=0");
@@ -421,7 +444,7 @@ static void visitor_hits_table(Report *r, const char *visitor)
     int i, n = 0;
     cmd(r, "TableBegin", "");
     cmd(r, "UID", UID_VISITOR_DETAILS);
-    cmd(r, "TableTitle", "Visitor Hits");
+    cmdt(r, "TableTitle", "Visitor Hits");
     cmdi(r, "TableColumnCount", 3);
     cmd(r, "TableWidths", "25%\t35%\t40%");
     cmd(r, "TableSortingInfo", "SortableColumns=0\nSortColumn=0");
@@ -589,7 +612,7 @@ static void section_report(Report *r, const Section *sec, int top)
 
 static void header(Report *r, const char *title, int dashboard)
 {
-    cmd(r, "SectionTitle", title);
+    cmdt(r, "SectionTitle", title);
     cmdi(r, "ChartMode", r->s->profile.chartMode);
     cmdi(r, "ReportStyle", r->s->profile.reportStyle);
     cmdi(r, "DashboardMode", dashboard);
@@ -636,7 +659,7 @@ int report_create(Session *s, const char *uid, const char *item, int startDay, i
         header(&r, "Dashboard", 1);
         for (i = 1; i < SECTION_COUNT; i++)
             if (g_sections[i].dim != dPhrase && g_sections[i].dim != dFile && g_sections[i].dim != dGoal) {
-                cmd(&r, "SectionTitle", g_sections[i].section);
+                cmdt(&r, "SectionTitle", g_sections[i].section);
                 cmd(&r, "UID", g_sections[i].uid);
                 section_report(&r, &g_sections[i], 5);
             }
@@ -658,8 +681,14 @@ int report_create(Session *s, const char *uid, const char *item, int startDay, i
 int report_table_list(Session *s, Buf *out)
 {
     int i;
-    for (i = 0; i < SECTION_COUNT; i++)
-        buf_addf(out, "%s\t%s\t%s\n", g_sections[i].category, g_sections[i].section, g_sections[i].uid);
+    char *category, *section;
+    for (i = 0; i < SECTION_COUNT; i++) {
+        category = translate("Strings", g_sections[i].category);
+        section = translate("Strings", g_sections[i].section);
+        buf_addf(out, "%s\t%s\t%s\n", category, section, g_sections[i].uid);
+        free(category);
+        free(section);
+    }
     return errOK;
 }
 

@@ -86,11 +86,18 @@ static int split_tabs(char *line, char **fields, int max)
     return n;
 }
 
+/* A value of settings.ini; the environment variable WLE_<name> overrides it */
 void setting(const char *name, char *value, size_t size)
 {
     char line[512];
     size_t n = strlen(name);
-    FILE *f = open_data("settings.ini");
+    FILE *f;
+    snprintf(line, sizeof line, "WLE_%s", name);
+    if (getenv(line)) {
+        snprintf(value, size, "%s", getenv(line));
+        return;
+    }
+    f = open_data("settings.ini");
     value[0] = 0;
     if (!f)
         return;
@@ -446,7 +453,6 @@ int GetAvailableFilters(Session *s, int unused, char **result)
 static int run_report(Session *s, const char *uid, const char *item, double start, double end, const char *state, Buf *out)
 {
     int err;
-    s->cancelled = 0;
     err = report_create(s, uid ? uid : "", item ? item : "", (int)start, (int)end, state ? state : "", out);
     return s->cancelled ? errAnotherError : err;
 }
