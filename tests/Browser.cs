@@ -108,6 +108,16 @@ namespace WLEWebApp.Tests
             return request;
         }
 
+        // Signs in as admin and opens a section of a profile's report by its position in the contents tree
+        public static Browser OpenSection(SiteFixture site, string profile, string position)
+        {
+            Browser browser = new Browser(site);
+            browser.SignIn("admin", "admin123");
+            browser.Get("ReportWebForm.aspx?id=" + profile);
+            browser.PostBack("ctl00$mainContentPlaceHolder$contentsTreeView", "sel|" + position);
+            return browser;
+        }
+
         public string SignIn(string user, string password)
         {
             Get("login.aspx");
@@ -130,6 +140,12 @@ namespace WLEWebApp.Tests
                     fields[name] = WebUtility.HtmlDecode(Regex.Match(m.Groups[1].Value, "value=\"([^\"]*)\"").Groups[1].Value);
             }
             return fields;
+        }
+
+        // The total hits in the summary row of a report table
+        public static int TotalHits(string html)
+        {
+            return int.Parse(Regex.Match(html, "TableSummaryRow\">\\s*<td[^>]*>Total</td><td[^>]*>(\\d+)</td>").Groups[1].Value);
         }
 
         public static string Text(string html, string id)

@@ -12,21 +12,11 @@ namespace WLEWebApp.Tests
     [Collection("Site")]
     public class ChartTests
     {
-        private const string Tree = "ctl00$mainContentPlaceHolder$contentsTreeView";
         private readonly SiteFixture m_Site;
 
         public ChartTests(SiteFixture site)
         {
             m_Site = site;
-        }
-
-        private Browser OpenSection(string profile, string position)
-        {
-            Browser browser = new Browser(m_Site);
-            browser.SignIn("admin", "admin123");
-            browser.Get("ReportWebForm.aspx?id=" + profile);
-            browser.PostBack(Tree, "sel|" + position);
-            return browser;
         }
 
         // Hits per day of a profile's sample data, keyed by the day's date
@@ -40,7 +30,7 @@ namespace WLEWebApp.Tests
         [Fact]
         public void HTML5ChartsCarryEngineValues()
         {
-            Browser browser = OpenSection("shop", "1_0");
+            Browser browser = Browser.OpenSection(m_Site, "shop", "1_0");
             Dictionary<DateTime, int> hits = DailyHits("shop");
             JsonElement chart = JsonDocument.Parse(Regex.Match(browser.Html, "AmCharts.makeChart\\(\"Chart1_Div\",(\\{.*?\\})\\);").Groups[1].Value).RootElement;
             Assert.Equal("0", chart.GetProperty("graphs")[0].GetProperty("valueField").GetString());
@@ -50,7 +40,7 @@ namespace WLEWebApp.Tests
                 Assert.Equal(hits[DateTime.ParseExact(point.GetProperty("c").GetString(), "MM/dd/yyyy", null)], point.GetProperty("0").GetDouble());
             Assert.Contains("Files/amcharts/html5/serial.js", browser.Html);
 
-            browser = OpenSection("shop", "4_0");
+            browser = Browser.OpenSection(m_Site, "shop", "4_0");
             JsonElement map = JsonDocument.Parse(Regex.Match(browser.Html, "AmCharts.makeChart\\(\"Chart1_Div\",(\\{.*?\\})\\);").Groups[1].Value).RootElement;
             Assert.Equal("worldLow", map.GetProperty("dataProvider").GetProperty("map").GetString());
             Assert.Contains(map.GetProperty("dataProvider").GetProperty("areas").EnumerateArray(), area => area.GetProperty("id").GetString() == "US");
@@ -64,7 +54,7 @@ namespace WLEWebApp.Tests
         [Fact]
         public void FlashChartsWriteXmlAndShowStaticFallback()
         {
-            Browser browser = OpenSection("blog", "1_0");
+            Browser browser = Browser.OpenSection(m_Site, "blog", "1_0");
             Assert.Contains("swfobject.embedSWF(\"Files/amcharts/flash/amline.swf\", \"Chart1_FlDiv\"", browser.Html);
             string flashVars = WebUtility.UrlDecode(Regex.Match(browser.Html, "FlashVars: \"([^\"]*)\"").Groups[1].Value);
             string data = flashVars.Contains("chart_data=") ? flashVars.Substring(flashVars.IndexOf("chart_data=") + 11)
@@ -78,7 +68,7 @@ namespace WLEWebApp.Tests
         [Fact]
         public void StaticChartsAfterFlashIsSwitchedOffDrawEngineValues()
         {
-            Browser browser = OpenSection("blog", "2_0");
+            Browser browser = Browser.OpenSection(m_Site, "blog", "2_0");
             string html = browser.PostBack("reportUpdatePanel", "FlashCharts$0");
             Assert.DoesNotContain("embedSWF", html);
             int[] hits = Regex.Matches(html, "<td class=\"TableCell\">(\\d+)</td><td class=\"TableChartBarCell\">").Select(m => int.Parse(m.Groups[1].Value)).ToArray();

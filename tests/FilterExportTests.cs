@@ -22,24 +22,10 @@ namespace WLEWebApp.Tests
             m_Site = site;
         }
 
-        private Browser OpenSection(string profile, string position)
-        {
-            Browser browser = new Browser(m_Site);
-            browser.SignIn("admin", "admin123");
-            browser.Get("ReportWebForm.aspx?id=" + profile);
-            browser.PostBack(Tree, "sel|" + position);
-            return browser;
-        }
-
         private static string SetFilters(Browser browser, string filters)
         {
             browser.Fields[FilterField] = filters;
             return browser.PostBack("reportUpdatePanel", "FiltersUpdated");
-        }
-
-        private static int TotalHits(string html)
-        {
-            return int.Parse(Regex.Match(html, "TableSummaryRow\">\\s*<td[^>]*>Total</td><td[^>]*>(\\d+)</td>").Groups[1].Value);
         }
 
         // The shop's hits of the last week of its sample data that pass a test
@@ -52,31 +38,31 @@ namespace WLEWebApp.Tests
         [Fact]
         public void FiltersMatchNegateAndCombine()
         {
-            Browser browser = OpenSection("shop", "1_0");
-            Assert.Equal(Hits(f => f[2] == "US"), TotalHits(SetFilters(browser, "ChartMode=daily\nMatchAll=1\nFilter1=3;1;US")));
-            Assert.Equal(Hits(f => f[2] != "US"), TotalHits(SetFilters(browser, "ChartMode=daily\nMatchAll=1\nFilter1=3;0;US")));
+            Browser browser = Browser.OpenSection(m_Site, "shop", "1_0");
+            Assert.Equal(Hits(f => f[2] == "US"), Browser.TotalHits(SetFilters(browser, "ChartMode=daily\nMatchAll=1\nFilter1=3;1;US")));
+            Assert.Equal(Hits(f => f[2] != "US"), Browser.TotalHits(SetFilters(browser, "ChartMode=daily\nMatchAll=1\nFilter1=3;0;US")));
             Assert.Equal(Hits(f => f[2] == "US" && f[3].StartsWith("/download/")),
-                         TotalHits(SetFilters(browser, "ChartMode=daily\nMatchAll=1\nFilter1=3;1;US\nFilter2=1;1;/download/*")));
+                         Browser.TotalHits(SetFilters(browser, "ChartMode=daily\nMatchAll=1\nFilter1=3;1;US\nFilter2=1;1;/download/*")));
             Assert.Equal(Hits(f => f[2] == "US" || f[3].StartsWith("/download/")),
-                         TotalHits(SetFilters(browser, "ChartMode=daily\nMatchAll=0\nFilter1=3;1;US\nFilter2=1;1;/download/*")));
+                         Browser.TotalHits(SetFilters(browser, "ChartMode=daily\nMatchAll=0\nFilter1=3;1;US\nFilter2=1;1;/download/*")));
         }
 
         [Fact]
         public void FiltersStayWithTheirProfileForTheSession()
         {
-            Browser browser = OpenSection("shop", "1_0");
+            Browser browser = Browser.OpenSection(m_Site, "shop", "1_0");
             SetFilters(browser, "ChartMode=daily\nMatchAll=1\nFilter1=3;1;US");
             browser.Get("ReportWebForm.aspx?id=blog");
             Assert.DoesNotContain("Filter1=", browser.Fields[FilterField]);
             browser.Get("ReportWebForm.aspx?id=shop");
             Assert.Contains("Filter1=3;1;US", browser.Fields[FilterField]);
-            Assert.Equal(Hits(f => f[2] == "US"), TotalHits(browser.PostBack(Tree, "sel|1_0")));
+            Assert.Equal(Hits(f => f[2] == "US"), Browser.TotalHits(browser.PostBack(Tree, "sel|1_0")));
         }
 
         [Fact]
         public void FilterBarGetsCriteriaAndPopupMenuOffersSections()
         {
-            Browser browser = OpenSection("shop", "4_0");
+            Browser browser = Browser.OpenSection(m_Site, "shop", "4_0");
             Assert.Contains("var FilterControl_filterCriteria = [{id:1,name:'Page'}", browser.Html);
             Assert.Contains("{id:3,name:'Country',values:[{value:'US',text:'United States'}", browser.Html);
             Assert.Contains("id=\"PopupItem_3_3BUS\"", browser.Html);
@@ -91,7 +77,7 @@ namespace WLEWebApp.Tests
         [Fact]
         public void WeeklyChartModeGroupsActivityByWeek()
         {
-            Browser browser = OpenSection("shop", "1_0");
+            Browser browser = Browser.OpenSection(m_Site, "shop", "1_0");
             browser.Fields["ctl00$mainContentPlaceHolder$startDateTextBox"] = "10/01/2026";
             string html = SetFilters(browser, "ChartMode=weekly\nMatchAll=1");
             JsonElement chart = JsonDocument.Parse(Regex.Match(html, "AmCharts.makeChart\\(\"Chart1_Div\",(\\{.*?\\})\\);").Groups[1].Value).RootElement;
@@ -107,7 +93,7 @@ namespace WLEWebApp.Tests
         [Fact]
         public void ExportWritesCurrentSectionAsCsvOrPdf()
         {
-            Browser browser = OpenSection("shop", "2_0");
+            Browser browser = Browser.OpenSection(m_Site, "shop", "2_0");
             SetFilters(browser, "ChartMode=daily\nMatchAll=1\nFilter1=3;1;US");
             int us = Hits(f => f[2] == "US");
 
@@ -128,7 +114,7 @@ namespace WLEWebApp.Tests
         [Fact]
         public void ExportErrorsShowMessages()
         {
-            Browser browser = OpenSection("shop", "2_0");
+            Browser browser = Browser.OpenSection(m_Site, "shop", "2_0");
             browser.PostForm("ReportExport.aspx?id=shop&type=xls");
             Assert.Equal("Incorrect export type", Browser.Text(browser.Html, "fullErrorLabel"));
             browser.PostForm("ReportExport.aspx?id=nosuchprofile&type=csv");

@@ -49,11 +49,6 @@ namespace WLEWebApp.Tests
                         .Select(m => int.Parse(m.Groups[1].Value)).ToArray();
         }
 
-        private static int TotalHits(string html)
-        {
-            return int.Parse(Regex.Match(html, "TableSummaryRow\">\\s*<td[^>]*>Total</td><td[^>]*>(\\d+)</td>").Groups[1].Value);
-        }
-
         private static string TablePanel(string html, string htmlID)
         {
             return Regex.Match(html, "'t(ctl00\\$[^']*\\$tableUpdatePanel-" + htmlID + ")'").Groups[1].Value;
@@ -86,7 +81,7 @@ namespace WLEWebApp.Tests
             string uid = Regex.Match(browser.Html, "MyTreeView_SelectNodeByData\\(&quot;mainContentPlaceHolder_contentsTreeView&quot;,&quot;([^&]*)&quot;, true\\); return false;\" href=\"#\">view full report").Groups[1].Value;
             Assert.Equal(HitsUID, uid);
             Assert.Equal("Hits", SectionTitle(OpenSection(browser, uid)));
-            Assert.Equal(HitsInRange("shop", "2026-10-22", "2026-10-28"), TotalHits(browser.Html));
+            Assert.Equal(HitsInRange("shop", "2026-10-22", "2026-10-28"), Browser.TotalHits(browser.Html));
         }
 
         [Fact]
@@ -111,7 +106,7 @@ namespace WLEWebApp.Tests
             OpenSection(browser, HitsUID);
             browser.Fields["ctl00$mainContentPlaceHolder$startDateTextBox"] = "10/10/2026";
             browser.AsyncPostBack(ScriptManager, ReportPanel, "reportUpdatePanel", "DateRange-startDateTextBox");
-            Assert.Equal(HitsInRange("shop", "2026-10-10", "2026-10-28"), TotalHits(browser.Panels["reportUpdatePanel"]));
+            Assert.Equal(HitsInRange("shop", "2026-10-10", "2026-10-28"), Browser.TotalHits(browser.Panels["reportUpdatePanel"]));
             Assert.Contains("value=\"10/10/2026\"", browser.Panels["ctl00_mainContentPlaceHolder_dateRangeUpdatePanel"]);
         }
 
@@ -159,7 +154,7 @@ namespace WLEWebApp.Tests
             Assert.Equal("Visitor: 198.51.100.186", SectionTitle(browser.PostBack("reportUpdatePanel", "Details-Visitor-198_2E51_2E100_2E186")));
             Assert.Contains(">Visitor Hits</span>", browser.Html);
             Assert.Equal("Tracked File: /download/setup.exe", SectionTitle(browser.PostBack("reportUpdatePanel", "Details-File-_2Fdownload_2Fsetup_2Eexe")));
-            Assert.Equal(HitsInRange("shop", "2026-10-22", "2026-10-28", "/download/setup.exe\t"), TotalHits(browser.Html));
+            Assert.Equal(HitsInRange("shop", "2026-10-22", "2026-10-28", "/download/setup.exe\t"), Browser.TotalHits(browser.Html));
             Assert.Equal("Goal: /order/thank-you.html", SectionTitle(browser.PostBack("reportUpdatePanel", "Details-Goal-_2Forder_2Fthank_2Dyou_2Ehtml")));
             Assert.Equal("Country: US", SectionTitle(browser.PostBack("reportUpdatePanel", "Details-Item-9E1B7C52_2D3D4A_2D4E0F_2D8C21_2D5A6B7C8D9E06&US")));
             Assert.Equal("Hits", SectionTitle(OpenSection(browser, HitsUID)));

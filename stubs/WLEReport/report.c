@@ -72,12 +72,15 @@ static void cmd(Report *r, const char *name, const char *value)
     buf_add(r->out, "\x1e");
 }
 
+static void add_translated(Buf *b, const char *text);
+
 /* A command whose value is the translation of text */
 static void cmdt(Report *r, const char *name, const char *text)
 {
-    char *translated = translate("Strings", text);
-    cmd(r, name, translated);
-    free(translated);
+    Buf value = {0};
+    add_translated(&value, text);
+    cmd(r, name, value.data);
+    free(value.data);
 }
 
 static void cmdi(Report *r, const char *name, long value)
@@ -275,25 +278,37 @@ static int compare_groups(const void *a, const void *b, void *sortColumn)
 }
 
 /*---------------------------------------------------------------------------*/
+/* Appends the translation of text */
+static void add_translated(Buf *b, const char *text)
+{
+    char *translated = translate("Strings", text);
+    buf_add(b, translated);
+    free(translated);
+}
+
+/* The translated name of a country code, or the code itself */
+static void country_name(const char *code, char *text, size_t size)
+{
+    Buf name = {0};
+    int i;
+    for (i = 0; i < (int)(sizeof g_countries / sizeof g_countries[0]); i++)
+        if (!strcmp(g_countries[i][0], code))
+            add_translated(&name, g_countries[i][1]);
+    snprintf(text, size, "%s", name.data ? name.data : code);
+    free(name.data);
+}
+
 /* The text of a group's key cell, with the link tag that ReportTableControl parses */
 static void key_cell(Report *r, const Section *sec, const char *key, int dim, Buf *b)
 {
     char text[1100];
-    int i;
     switch (dim) {
     case dDay:
         format_day(r, atoi(key), text, sizeof text);
         buf_add(b, text);
         return;
     case dCountry:
-        snprintf(text, sizeof text, "%s", key);
-        for (i = 0; i < (int)(sizeof g_countries / sizeof g_countries[0]); i++)
-            if (!strcmp(g_countries[i][0], key))
-            {
-                char *name = translate("Strings", g_countries[i][1]);
-                snprintf(text, sizeof text, "%s", name);
-                free(name);
-            }
+        country_name(key, text, sizeof text);
         buf_addf(b, "<link text=\"%s\" trackeditem=\"%s\" filter=\"%d;%s\">", text, key, critCountry, key);
         return;
     case dVisitor:
@@ -359,14 +374,11 @@ static void group_table(Report *r, const Section *sec, const char *tableUID, con
     buf_addf(&row, "Column=2\nMaxChartValue=%d", maxHits);
     cmd(r, "TableInlineChartInfo", row.data);
     row.len = 0;
-    {
-        char *key = translate("Strings", keyName), *hits = translate("Strings", "Hits");
-        char *other = translate("Strings", dim == dVisitor ? "Pages" : "Visitors");
-        buf_addf(&row, "%s\t%s\t\x01" "Chart\x01\t%s", key, hits, other);
-        free(key);
-        free(hits);
-        free(other);
-    }
+    add_translated(&row, keyName);
+    buf_add(&row, "\t");
+    add_translated(&row, "Hits");
+    buf_add(&row, "\t\x01" "Chart\x01\t");
+    add_translated(&row, dim == dVisitor ? "Pages" : "Visitors");
     cmd(r, "TableTitleRow", row.data);
     first = (page - 1) * perPage;
     last = first + perPage < count ? first + perPage : count;
@@ -377,11 +389,8 @@ static void group_table(Report *r, const Section *sec, const char *tableUID, con
         cmd(r, (i - first) % 2 ? "TableRow2" : "TableRow1", row.data);
     }
     row.len = 0;
-    {
-        char *totalName = translate("Strings", "Total");
-        buf_addf(&row, "%s\t%d\t\x01" "Chart\x01\t", totalName, total);
-        free(totalName);
-    }
+    add_translated(&row, "Total");
+    buf_addf(&row, "\t%d\t\x01" "Chart\x01\t", total);
     cmd(r, "TableSummaryRow", row.data);
     cmd(r, "TableEnd", "");
     free(row.data);
@@ -535,7 +544,6 @@ static void top_chart(Report *r, const Section *sec, int type, const char *info)
     Group *groups;
     int count, i, byHits = -2;
     char text[1100];
-    Buf cell = {0};
     groups = group_hits(r, sec->dim, dVisitor, 0, 0, &count);
     qsort_r(groups, count, sizeof(Group), compare_groups, &byHits);
     if (type != ctMap && count > 10)
@@ -543,12 +551,10 @@ static void top_chart(Report *r, const Section *sec, int type, const char *info)
     chart_begin(r, sec->uid, sec->title, type, info, axAuto, sec->keyName, "Hits", 0);
     chart_series(r, "Hits");
     for (i = 0; i < count; i++) {
-        snprintf(text, sizeof text, "%s", groups[i].key);
-        if (sec->dim == dCountry) {
-            cell.len = 0;
-            key_cell(r, sec, groups[i].key, dCountry, &cell);
-            sscanf(cell.data, "<link text=\"%1099[^\"]", text);
-        }
+        if (sec->dim == dCountry)
+            country_name(groups[i].key, text, sizeof text);
+        else
+            snprintf(text, sizeof text, "%s", groups[i].key);
         if (type == ctMap)
             chart_point(r, groups[i].key[0] * 256 + groups[i].key[1], groups[i].hits, text);
         else if (type == ctHorizBar)
@@ -557,7 +563,6 @@ static void top_chart(Report *r, const Section *sec, int type, const char *info)
             chart_point(r, i + 1, groups[i].hits, text);
     }
     cmd(r, "ChartEnd", "");
-    free(cell.data);
     free_groups(groups, count);
 }
 
