@@ -54,13 +54,18 @@ namespace WLEWebApp.Tests
             Assert.Contains("sectionTitleLabel\">Hits</span>", browser.Panels["reportUpdatePanel"]);
             Assert.Contains("value=\"10/15/2026\"", browser.Panels["ctl00_mainContentPlaceHolder_dateRangeUpdatePanel"]);
             Assert.DoesNotContain("ctl00_mainContentPlaceHolder_reportScriptManager", browser.DataItems.Keys);
+
+            delta = browser.AsyncPostBack(ScriptManager, ScriptManager, ScriptManager, "uid=a%22b");
+            Assert.Contains("MyTreeView_SelectNodeByData(\"mainContentPlaceHolder_contentsTreeView\",\"a\\\"b\", false);", delta);
         }
 
         [Fact]
         public void LanguageAndDateSettingsTranslateTheSite()
         {
             string settings = m_Site.ReadData("settings.ini");
+            string language = m_Site.ReadData("lang/de.lng");
             m_Site.WriteData("settings.ini", "DateFormat=dd.MM.yyyy\nFirstDayOfWeek=1\nLanguage=de\n");
+            m_Site.WriteData("lang/de.lng", language.Replace("[Strings]\n", "[Strings]\nExport as CSV=Als CSV\\TSV exportieren\n"));
             try
             {
                 Browser browser = new Browser(m_Site);
@@ -78,10 +83,12 @@ namespace WLEWebApp.Tests
                 Assert.Contains("dateFormat: 'dd.mm.yy'", report);
                 Assert.Contains("firstDay: 1,", report);
                 Assert.Contains("'New Filter':'Neuer Filter'", report);
+                Assert.Contains("'Export as CSV':'Als CSV\\\\TSV exportieren'", report);
             }
             finally
             {
                 m_Site.WriteData("settings.ini", settings);
+                m_Site.WriteData("lang/de.lng", language);
             }
         }
     }

@@ -1742,7 +1742,7 @@ namespace Jaltavan.WLEWebApp
 
             ScriptManager.RegisterStartupScript(this, GetType(),
                 "SelectTreeNode", 
-                "MyTreeView_SelectNodeByData(\"mainContentPlaceHolder_contentsTreeView\",\"" + m_SelectedUID.Replace(@"\", @"\\") + "\", false);",
+                "MyTreeView_SelectNodeByData(\"mainContentPlaceHolder_contentsTreeView\",\"" + HttpUtility.JavaScriptStringEncode(m_SelectedUID) + "\", false);",
                 true);
 
             reportUpdatePanel.Update();

@@ -320,7 +320,7 @@ namespace Jaltavan.WebLogExpert
 
         public static string JavaScriptEncode(string st)
         {
-            return st.Replace("'", "\\'").Replace("\"", "\\\"");
+            return st.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n");
         }
     }
 }
