@@ -64,8 +64,11 @@ namespace WLEWebApp.Tests
         {
             string settings = m_Site.ReadData("settings.ini");
             string language = m_Site.ReadData("lang/de.lng");
+            string profiles = m_Site.ReadData("profiles.txt");
             m_Site.WriteData("settings.ini", "DateFormat=dd.MM.yyyy\nFirstDayOfWeek=1\nLanguage=de\n");
             m_Site.WriteData("lang/de.lng", language.Replace("[Strings]\n", "[Strings]\nExport as CSV=Als CSV\\TSV exportieren\n"));
+            // the intranet's last hit is on a Sunday: its last week starts on the Monday before
+            m_Site.WriteData("profiles.txt", profiles.Replace("Intranet Portal\t*\t5", "Intranet Portal\t*\t3"));
             try
             {
                 Browser browser = new Browser(m_Site);
@@ -84,11 +87,16 @@ namespace WLEWebApp.Tests
                 Assert.Contains("firstDay: 1,", report);
                 Assert.Contains("'New Filter':'Neuer Filter'", report);
                 Assert.Contains("'Export as CSV':'Als CSV\\\\TSV exportieren'", report);
+
+                browser.Get("ReportWebForm.aspx?id=intranet");
+                Assert.Equal("19.10.2026", browser.Fields["ctl00$mainContentPlaceHolder$startDateTextBox"]);
+                Assert.Equal("25.10.2026", browser.Fields["ctl00$mainContentPlaceHolder$endDateTextBox"]);
             }
             finally
             {
                 m_Site.WriteData("settings.ini", settings);
                 m_Site.WriteData("lang/de.lng", language);
+                m_Site.WriteData("profiles.txt", profiles);
             }
         }
     }

@@ -1107,7 +1107,7 @@ namespace Jaltavan.WLEWebApp
                         break;
 
                     case WLEReporter.DateRangeType.LastWeek:
-                        st = max.AddDays(((int)max.DayOfWeek > WLESession.GetFirstDayOfWeek()) ? (WLESession.GetFirstDayOfWeek() - (int)max.DayOfWeek) : 0);
+                        st = max.AddDays(-(((int)max.DayOfWeek - WLESession.GetFirstDayOfWeek() + 7) % 7));
                         break;
 
                     case WLEReporter.DateRangeType.Last30Days:
