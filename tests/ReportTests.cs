@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -15,6 +16,7 @@ namespace WLEWebApp.Tests
         private const string Tree = "ctl00$mainContentPlaceHolder$contentsTreeView";
         private const string HitsUID = "600A495C-4FCF-4841-AB15-FC1A6FAFF6F8";
         private const string VisitorsUID = "41B0E628-F09F-46BF-A164-3376BB092571";
+        private const string PagesUID = "9E1B7C52-3D4A-4E0F-8C21-5A6B7C8D9E01";
         private const string VisitorsHtmlID = "41B0E628_2DF09F_2D46BF_2DA164_2D3376BB092571";
 
         private readonly SiteFixture m_Site;
@@ -158,6 +160,19 @@ namespace WLEWebApp.Tests
             Assert.Equal("Goal: /order/thank-you.html", SectionTitle(browser.PostBack("reportUpdatePanel", "Details-Goal-_2Forder_2Fthank_2Dyou_2Ehtml")));
             Assert.Equal("Country: US", SectionTitle(browser.PostBack("reportUpdatePanel", "Details-Item-9E1B7C52_2D3D4A_2D4E0F_2D8C21_2D5A6B7C8D9E06&US")));
             Assert.Equal("Hits", SectionTitle(OpenSection(browser, HitsUID)));
+
+            string hits = m_Site.ReadData("profiles/intranet/hits.log");
+            m_Site.WriteData("profiles/intranet/hits.log", hits + string.Concat(Enumerable.Repeat("2026-10-25 20:00:00\t192.0.2.1\tDE\t/café-страница.html\t-\n", 30)));
+            try
+            {
+                browser = OpenReport("intranet");
+                string details = Regex.Match(OpenSection(browser, PagesUID), "Details-Item-[^&]*&amp;_2Fcaf[^&]*").Value;
+                Assert.Equal("Page: /café-страница.html", SectionTitle(browser.PostBack("reportUpdatePanel", WebUtility.HtmlDecode(details))));
+            }
+            finally
+            {
+                m_Site.WriteData("profiles/intranet/hits.log", hits);
+            }
         }
 
         [Fact]

@@ -139,9 +139,8 @@ namespace Jaltavan.WebLogExpert
                 }
                 else
                 {
-                    string s = String.Format("_{0:X2}", Convert.ToInt32(c));
-                    if (s.Length == 3)
-                        sb.Append(s);
+                    string s = String.Format(c < 256 ? "_{0:X2}" : "_u{0:X4}", Convert.ToInt32(c));
+                    sb.Append(s);
                 }
             }
             return sb.ToString();
@@ -150,7 +149,8 @@ namespace Jaltavan.WebLogExpert
 
         public static string HTMLIDToStr(string st)
         {
-            return HttpUtility.UrlDecode(st.Replace('_', '%'));
+            return System.Text.RegularExpressions.Regex.Replace(st, "_u([0-9A-F]{4})|_([0-9A-F]{2})",
+                m => ((char)Convert.ToInt32(m.Groups[1].Value + m.Groups[2].Value, 16)).ToString());
         }
 
         public static bool OpenDocument(string fileName)
