@@ -50,9 +50,9 @@ public class LoginWebForm : System.Web.UI.Page
             if (Request.QueryString["stayloggedin"] == "0")
                 rememberCheck.Checked = false;
 
-            if (!String.IsNullOrWhiteSpace(Request.QueryString["password"]))
+            if (!String.IsNullOrWhiteSpace(Request.Form["password"]))
             {
-                passwordEdit.Text = Request.QueryString["password"];
+                passwordEdit.Text = Request.Form["password"];
                 LoginButton_Click(null, null);
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -55,10 +56,15 @@ namespace WLEWebApp.Tests
         }
 
         [Fact]
-        public void SignInThroughQueryString()
+        public void SignInByPostingPasswordToQueryStringUser()
         {
             Browser browser = new Browser(m_Site);
             string html = browser.Get("login.aspx?username=bob&password=bob123&stayloggedin=1");
+            Assert.Contains("value=\"bob\" name=\"ctl00$mainContentPlaceHolder$userNameEdit\"", html);
+            Assert.Null(AuthCookie(browser));
+
+            html = browser.Client.PostAsync(m_Site.BaseUrl + "login.aspx?username=bob&stayloggedin=1",
+                new FormUrlEncodedContent(new Dictionary<string, string>() { ["password"] = "bob123" })).Result.Content.ReadAsStringAsync().Result;
             Assert.Equal("User: bob", Browser.Text(html, "ctl00_userNameLabel"));
             Assert.True(AuthCookie(browser).Expires > DateTime.Now);
         }
