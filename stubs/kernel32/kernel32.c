@@ -1,4 +1,4 @@
-/* Stand-in for kernel32.dll on Linux: the three calls of SafeLibraryHandle (src/utils/Internal/LibraryLoader.cs),
+/* Stand-in for kernel32.dll on Linux: the three calls of SafeLibraryHandle (src/Jaltavan/WebLogExpert/LibraryLoader.cs),
    LoadLibrary, GetProcAddress and FreeLibrary, over dlopen, dlsym and dlclose. Mono finds it through the
    dllmap of WLEWebApp.dll.config. */
 #include <dlfcn.h>
