@@ -40,7 +40,7 @@ namespace Jaltavan.WLEWebApp {
 		protected bool						m_VertXLabels = false;
 
 		protected System.Web.UI.DataVisualization.Charting.Series currentSeries = null;
-		protected System.Web.UI.  DataVisualization.Charting. ChartArea currentArea = null;
+		protected System.Web.UI.DataVisualization.Charting.ChartArea currentArea = null;
 
 		public string Title {
 			get { return m_Title; }

@@ -430,16 +430,16 @@ namespace Jaltavan.WLEWebApp
 						maxLength = p.y.ToString().Length;
 				}
 
-				StringBuilder st2 = new StringBuilder();
+				StringBuilder widestValue = new StringBuilder();
 				for (int i = 0; i < maxLength; i++)
 				{
-					if (st2.Length % 3 == 0 && st2.Length != 0)
-						st2.Append(',');
+					if (widestValue.Length % 3 == 0 && widestValue.Length != 0)
+						widestValue.Append(',');
 
-					st2.Append('0');
+					widestValue.Append('0');
 				}
 
-				int widthLeft = GetTextSize(st2.ToString()) + 43 + ((m_WideTrendChart && !m_Dashboard) ? 10 : 0);
+				int widthLeft = GetTextSize(widestValue.ToString()) + 43 + ((m_WideTrendChart && !m_Dashboard) ? 10 : 0);
 
 				writer.WriteStartElement("plot_area");
 				writer.WriteStartElement("margins");
@@ -588,23 +588,23 @@ namespace Jaltavan.WLEWebApp
 
 				int widthLeft = GetTextSize(vLabels) + 30;
 
-				int maxLength2 = 0;
+				int maxLength = 0;
 				foreach (Point p in m_SeriesList[0].Points)
 				{
-					if (p.x.ToString().Length > maxLength2)
-						maxLength2 = p.x.ToString().Length;
+					if (p.x.ToString().Length > maxLength)
+						maxLength = p.x.ToString().Length;
 				}
 
-				StringBuilder str3 = new StringBuilder();
-				for (ix = 0; ix < maxLength2; ix++)
+				StringBuilder widestValue = new StringBuilder();
+				for (ix = 0; ix < maxLength; ix++)
 				{
-					if (str3.Length % 3 == 0 && str3.Length != 0)
-						str3.Append(',');
+					if (widestValue.Length % 3 == 0 && widestValue.Length != 0)
+						widestValue.Append(',');
 
-					str3.Append('0');
+					widestValue.Append('0');
 				}
 
-				int widthRight = Math.Max(20, (GetTextSize(str3.ToString()) / 2) + 7);
+				int widthRight = Math.Max(20, (GetTextSize(widestValue.ToString()) / 2) + 7);
 
 				writer.WriteStartElement("plot_area");
 				writer.WriteStartElement("margins");
@@ -736,13 +736,13 @@ namespace Jaltavan.WLEWebApp
 						maxLength = p.y.ToString().Length;
 				}
 
-				StringBuilder str2 = new StringBuilder();
+				StringBuilder widestValue = new StringBuilder();
 				for (int i = 0; i < maxLength; i++)
 				{
-					if (str2.Length % 3 == 0 && str2.Length != 0)
-						str2.Append(',');
+					if (widestValue.Length % 3 == 0 && widestValue.Length != 0)
+						widestValue.Append(',');
 
-					str2.Append('0');
+					widestValue.Append('0');
 				}
 
 				string[] legends = new string[m_SeriesList.Count];
@@ -755,7 +755,7 @@ namespace Jaltavan.WLEWebApp
 
 				int widthRight = GetTextSize(legends) + 30;
 
-				int widthLeft = GetTextSize(str2.ToString()) + 43 + ((m_WideTrendChart && !m_Dashboard) ? 10 : 0);
+				int widthLeft = GetTextSize(widestValue.ToString()) + 43 + ((m_WideTrendChart && !m_Dashboard) ? 10 : 0);
 
 				writer.WriteStartElement("plot_area");
 				writer.WriteElementString("border_color", "#dadada");
@@ -1187,7 +1187,7 @@ namespace Jaltavan.WLEWebApp
 				int chartHeight = m_Dashboard ? DashboardHeight : Height;
 				string curTime = (DateTime.Now - DateTime.MinValue).Ticks.ToString();
 				string swfFile = bMap ? "Files/ammap/flash/ammap.swf" : "Files/amcharts/flash/am" + stFlashChartType + ".swf";
-				string flashVars1 = "path=" + (bMap ? "Files/ammap/flash/" : "Files/amcharts/flash/");
+				string flashVars = "path=" + (bMap ? "Files/ammap/flash/" : "Files/amcharts/flash/");
 
 				// Small files are passed inline, larger ones by their URL
 				string inlineSettings = null;
@@ -1207,11 +1207,11 @@ namespace Jaltavan.WLEWebApp
 
 				if (string.IsNullOrEmpty(inlineSettings))
 				{
-					flashVars1 += "&settings_file=" + HttpUtility.UrlEncode(WLESession.TempFilesDir + "/" + settingsFN + "?" + curTime);
+					flashVars += "&settings_file=" + HttpUtility.UrlEncode(WLESession.TempFilesDir + "/" + settingsFN + "?" + curTime);
 				}
 				else
 				{
-					flashVars1 += (bMap ? "&map_settings=" : "&chart_settings=") + inlineSettings;
+					flashVars += (bMap ? "&map_settings=" : "&chart_settings=") + inlineSettings;
 				}
 
 				string inlineData = null;
@@ -1231,17 +1231,17 @@ namespace Jaltavan.WLEWebApp
 
 				if (string.IsNullOrEmpty(inlineData))
 				{
-					flashVars1 += "&data_file=" + HttpUtility.UrlEncode(WLESession.TempFilesDir + "/" + dataFN + "?" + curTime);
+					flashVars += "&data_file=" + HttpUtility.UrlEncode(WLESession.TempFilesDir + "/" + dataFN + "?" + curTime);
 				}
 				else
 				{
-					flashVars1 += (bMap ? "&map_data=" : "&chart_data=") + inlineData;
+					flashVars += (bMap ? "&map_data=" : "&chart_data=") + inlineData;
 				}
 
 				if (WLEReporter.IsTranslated())
 				{
-					flashVars1 += "&loading_settings=" + HttpUtility.UrlEncode(WLEReporter.TranslateString("Loading settings"));
-					flashVars1 += "&loading_data=" + HttpUtility.UrlEncode(WLEReporter.TranslateString("Loading data"));
+					flashVars += "&loading_settings=" + HttpUtility.UrlEncode(WLEReporter.TranslateString("Loading settings"));
+					flashVars += "&loading_data=" + HttpUtility.UrlEncode(WLEReporter.TranslateString("Loading data"));
 				}
 
 				int divPadding = 0;
@@ -1263,102 +1263,102 @@ namespace Jaltavan.WLEWebApp
 					divPadding = 25;
 				}
 
-				string s0 = "<div class=\"ItemInformation NoFlashInstalled\" style=\"display:none\">You need to install or upgrade your Flash Player to view Flash charts.<br />Alternatively you can <a href=\"#\" onclick=\"__doPostBack('reportUpdatePanel', 'FlashCharts$0'); return false;\">switch to static charts for this browsing session</a>.</div>";
-				string s1 = "<div class=\"NoFlashInstalled\" style=\"display:none\">";
-				string s2 = "</div>";
+				string noFlashMessage = "<div class=\"ItemInformation NoFlashInstalled\" style=\"display:none\">You need to install or upgrade your Flash Player to view Flash charts.<br />Alternatively you can <a href=\"#\" onclick=\"__doPostBack('reportUpdatePanel', 'FlashCharts$0'); return false;\">switch to static charts for this browsing session</a>.</div>";
+				string fallbackBegin = "<div class=\"NoFlashInstalled\" style=\"display:none\">";
+				string fallbackEnd = "</div>";
 
 				bool bJustTrendChart = m_ChartType == WLEReporter.ChartType.Line || m_ChartType == WLEReporter.ChartType.MultiLine || m_ChartType == WLEReporter.ChartType.Bar;
 
 				if (!m_Dashboard)
 				{
-					StringBuilder s3 = new StringBuilder();
-					s3.Append("function EmbedSWFCallback(e) { if (!e.success) { $(\".FlashTrendChart\").width(\"auto\").css(\"padding\",\"0\"); $(\".NoFlashInstalled\").show(); $(\"#flashHiddenField\").val(\"0\"); } else $(\"#flashHiddenField\").val(\"1\"); }");
+					StringBuilder script = new StringBuilder();
+					script.Append("function EmbedSWFCallback(e) { if (!e.success) { $(\".FlashTrendChart\").width(\"auto\").css(\"padding\",\"0\"); $(\".NoFlashInstalled\").show(); $(\"#flashHiddenField\").val(\"0\"); } else $(\"#flashHiddenField\").val(\"1\"); }");
 					if (m_WideTrendChart)
 					{
-						s3.Append("function GetWideChartWidth() { return Math.max(" + (chartWidth + 30) + ", $(window).width() - 360); }");
-						s3.Append("function OnPageResize() { if ($(\"#flashHiddenField\").val()!=\"0\") $(\".FlashTrendChart\").width(GetWideChartWidth()); }");
-						s3.Append("window.onresize = OnPageResize; ");
+						script.Append("function GetWideChartWidth() { return Math.max(" + (chartWidth + 30) + ", $(window).width() - 360); }");
+						script.Append("function OnPageResize() { if ($(\"#flashHiddenField\").val()!=\"0\") $(\".FlashTrendChart\").width(GetWideChartWidth()); }");
+						script.Append("window.onresize = OnPageResize; ");
 					}
 
-					ScriptManager.RegisterStartupScript(this, this.GetType(), "FlashChartCode", s3.ToString(), true);
+					ScriptManager.RegisterStartupScript(this, this.GetType(), "FlashChartCode", script.ToString(), true);
 					ScriptManager.RegisterClientScriptInclude(this, this.GetType(), "SWFObject", "Files/amcharts/flash/swfobject.js");
 
 					chartPlaceHolder.Controls.Add(new LiteralControl("<div class=\"" + (bJustTrendChart && m_WideTrendChart ? "FlashTrendChart" : "FlashChart") + "\" id=\"Chart" + m_ChartID + "_OutDiv\" style=\"height: " + chartHeight + "px;" + (bJustTrendChart && m_WideTrendChart ? "" : "width: " + chartWidth + "px;") + (divPadding != 0 ? "padding: " + divPadding + "px;" : "") + "\"><div id=\"Chart" + m_ChartID + "_FlDiv\">"));
 					if (m_FallbackChartControl != null)
 					{
-						chartPlaceHolder.Controls.Add(new LiteralControl(s1));
+						chartPlaceHolder.Controls.Add(new LiteralControl(fallbackBegin));
 						chartPlaceHolder.Controls.Add(m_FallbackChartControl);
-						chartPlaceHolder.Controls.Add(new LiteralControl(s2));
+						chartPlaceHolder.Controls.Add(new LiteralControl(fallbackEnd));
 					}
 					else
 					{
-						chartPlaceHolder.Controls.Add(new LiteralControl(s0));
+						chartPlaceHolder.Controls.Add(new LiteralControl(noFlashMessage));
 					}
 
 					chartPlaceHolder.Controls.Add(new LiteralControl("</div></div>"));
 
-					s3 = new StringBuilder();
+					script = new StringBuilder();
 
 					if (bJustTrendChart && m_WideTrendChart)
 					{
-						s3.Append("$(\"#Chart" + m_ChartID + "_OutDiv\").width(GetWideChartWidth());");
+						script.Append("$(\"#Chart" + m_ChartID + "_OutDiv\").width(GetWideChartWidth());");
 					}
 
-					s3.Append("var params = { bgcolor: \"#FFFFFF\", wmode: \"opaque\", quality: \"high\", allowScriptAccess: \"sameDomain\", FlashVars: \"" + flashVars1 + "\" };");
-					s3.Append("swfobject.embedSWF(\"" + swfFile + "\", \"Chart" + m_ChartID + "_FlDiv\", \"100%\", \"100%\", \"8.0.0\", \"Files/amcharts/flash/expressInstall.swf\", null, params, null, EmbedSWFCallback);");
+					script.Append("var params = { bgcolor: \"#FFFFFF\", wmode: \"opaque\", quality: \"high\", allowScriptAccess: \"sameDomain\", FlashVars: \"" + flashVars + "\" };");
+					script.Append("swfobject.embedSWF(\"" + swfFile + "\", \"Chart" + m_ChartID + "_FlDiv\", \"100%\", \"100%\", \"8.0.0\", \"Files/amcharts/flash/expressInstall.swf\", null, params, null, EmbedSWFCallback);");
 
 
-					ScriptManager.RegisterStartupScript(this, this.GetType(), "ShowFlashChart_" + m_ChartID, s3.ToString(), true);
+					ScriptManager.RegisterStartupScript(this, this.GetType(), "ShowFlashChart_" + m_ChartID, script.ToString(), true);
 				}
 				else
 				{
-					StringBuilder s3 = new StringBuilder();
-					s3.Append("function EmbedSWFCallback(e) { if (!e.success) {$(\".DashboardFlashChart, .DashboardFlashTrendChart, .DashboardFlashMap\").width(\"auto\").height(\"auto\").css(\"padding\",\"0\"); $(\".NoFlashInstalled\").show(); $(\"#flashHiddenField\").val(\"0\"); } else $(\"#flashHiddenField\").val(\"1\"); }");
-					s3.Append("function GetDashboardItemWidth(bMap) { return Math.max(200, Math.min((bMap ? 386 : 422), $(window).width() / 2 - (bMap ? 190 : 180))); }");
-					s3.Append("function GetDashboardItemHeight(bMap) { return GetDashboardItemWidth(bMap) * 55 / 100; }");
+					StringBuilder script = new StringBuilder();
+					script.Append("function EmbedSWFCallback(e) { if (!e.success) {$(\".DashboardFlashChart, .DashboardFlashTrendChart, .DashboardFlashMap\").width(\"auto\").height(\"auto\").css(\"padding\",\"0\"); $(\".NoFlashInstalled\").show(); $(\"#flashHiddenField\").val(\"0\"); } else $(\"#flashHiddenField\").val(\"1\"); }");
+					script.Append("function GetDashboardItemWidth(bMap) { return Math.max(200, Math.min((bMap ? 386 : 422), $(window).width() / 2 - (bMap ? 190 : 180))); }");
+					script.Append("function GetDashboardItemHeight(bMap) { return GetDashboardItemWidth(bMap) * 55 / 100; }");
 					if (m_WideTrendChart)
 					{
-						s3.Append("function GetDashboardTrendItemWidth() { return Math.max(GetDashboardItemWidth(false), $(window).width() / 2 - 230); }");
+						script.Append("function GetDashboardTrendItemWidth() { return Math.max(GetDashboardItemWidth(false), $(window).width() / 2 - 230); }");
 					}
-					s3.Append("function OnDashboardResize() { if ($(\"#flashHiddenField\").val()!=\"0\") {$(\".DashboardFlashChart\").width(GetDashboardItemWidth(false)).height(GetDashboardItemHeight(false));" + (m_WideTrendChart ? "$(\".DashboardFlashTrendChart\").width(GetDashboardTrendItemWidth()).height(GetDashboardItemHeight(false));" : "") + "$(\".DashboardFlashMap\").width(GetDashboardItemWidth(true)).height(GetDashboardItemHeight(true)); } }");
-					s3.Append("window.onresize = OnDashboardResize; ");
+					script.Append("function OnDashboardResize() { if ($(\"#flashHiddenField\").val()!=\"0\") {$(\".DashboardFlashChart\").width(GetDashboardItemWidth(false)).height(GetDashboardItemHeight(false));" + (m_WideTrendChart ? "$(\".DashboardFlashTrendChart\").width(GetDashboardTrendItemWidth()).height(GetDashboardItemHeight(false));" : "") + "$(\".DashboardFlashMap\").width(GetDashboardItemWidth(true)).height(GetDashboardItemHeight(true)); } }");
+					script.Append("window.onresize = OnDashboardResize; ");
 
-					ScriptManager.RegisterStartupScript(this, this.GetType(), "DashboardItemSize", s3.ToString(), true);
+					ScriptManager.RegisterStartupScript(this, this.GetType(), "DashboardItemSize", script.ToString(), true);
 
 					ScriptManager.RegisterClientScriptInclude(this, this.GetType(), "SWFObject", "Files/amcharts/flash/swfobject.js");
 
 					chartPlaceHolder.Controls.Add(new LiteralControl("<div class=\"" + (bMap ? "DashboardFlashMap" : (bJustTrendChart && m_WideTrendChart ? "DashboardFlashTrendChart" : "DashboardFlashChart")) + "\" id=\"Chart" + m_ChartID + "_OutDiv\" style=\"" + (divPadding != 0 ? "padding: " + divPadding + "px;" : "") + "\"><div id=\"Chart" + m_ChartID + "_FlDiv\">"));
 					if (m_FallbackChartControl != null)
 					{
-						chartPlaceHolder.Controls.Add(new LiteralControl(s1));
+						chartPlaceHolder.Controls.Add(new LiteralControl(fallbackBegin));
 						chartPlaceHolder.Controls.Add(m_FallbackChartControl);
-						chartPlaceHolder.Controls.Add(new LiteralControl(s2));
+						chartPlaceHolder.Controls.Add(new LiteralControl(fallbackEnd));
 					}
 					else
 					{
-						chartPlaceHolder.Controls.Add(new LiteralControl(s0));
+						chartPlaceHolder.Controls.Add(new LiteralControl(noFlashMessage));
 					}
 					chartPlaceHolder.Controls.Add(new LiteralControl("</div></div>"));
 
 
-					s3 = new StringBuilder();
+					script = new StringBuilder();
 
 					if (bMap)
 					{
-						s3.Append("$(\"#Chart" + m_ChartID + "_OutDiv\").width(GetDashboardItemWidth(true)).height(GetDashboardItemHeight(true));");
+						script.Append("$(\"#Chart" + m_ChartID + "_OutDiv\").width(GetDashboardItemWidth(true)).height(GetDashboardItemHeight(true));");
 					}
 					else if (bJustTrendChart && m_WideTrendChart)
 					{
-						s3.Append("$(\"#Chart" + m_ChartID + "_OutDiv\").width(GetDashboardTrendItemWidth()).height(GetDashboardItemHeight(false));");
+						script.Append("$(\"#Chart" + m_ChartID + "_OutDiv\").width(GetDashboardTrendItemWidth()).height(GetDashboardItemHeight(false));");
 					}
 					else
 					{
-						s3.Append("$(\"#Chart" + m_ChartID + "_OutDiv\").width(GetDashboardItemWidth(false)).height(GetDashboardItemHeight(false));");
+						script.Append("$(\"#Chart" + m_ChartID + "_OutDiv\").width(GetDashboardItemWidth(false)).height(GetDashboardItemHeight(false));");
 					}
 
-					s3.Append("var params = { bgcolor: \"#FFFFFF\", wmode: \"opaque\", quality: \"high\", allowScriptAccess: \"sameDomain\", FlashVars: \"" + flashVars1 + "\" };");
-					s3.Append("swfobject.embedSWF(\"" + swfFile + "\", \"Chart" + m_ChartID + "_FlDiv\", \"100%\", \"100%\", \"8.0.0\", \"Files/amcharts/flash/expressInstall.swf\", null, params, null, EmbedSWFCallback);");
-					ScriptManager.RegisterStartupScript(this, this.GetType(), "ShowFlashChart_" + m_ChartID, s3.ToString(), true);
+					script.Append("var params = { bgcolor: \"#FFFFFF\", wmode: \"opaque\", quality: \"high\", allowScriptAccess: \"sameDomain\", FlashVars: \"" + flashVars + "\" };");
+					script.Append("swfobject.embedSWF(\"" + swfFile + "\", \"Chart" + m_ChartID + "_FlDiv\", \"100%\", \"100%\", \"8.0.0\", \"Files/amcharts/flash/expressInstall.swf\", null, params, null, EmbedSWFCallback);");
+					ScriptManager.RegisterStartupScript(this, this.GetType(), "ShowFlashChart_" + m_ChartID, script.ToString(), true);
 				}
 
 				return true;

@@ -132,9 +132,9 @@ public class ReportState
     {
         if (m_Items.ContainsKey(UID))
             return m_Items[UID];
-        ReportStateItem m_StateItem = new ReportStateItem();
-        m_Items[UID] = m_StateItem;
-        return m_StateItem;
+        ReportStateItem item = new ReportStateItem();
+        m_Items[UID] = item;
+        return item;
     }
 //-----------------------------------------------------------------------------
     public string Filters

@@ -173,67 +173,67 @@ namespace Jaltavan.WLEWebApp
 					if (sTag.StartsWith(scLink))
 					{
 						string sUrl = "";
-						string sText2 = "";
+						string sLinkText = "";
 						string sGoalParam = "";
 						string sTrackedFileParam = "";
 						string sTrackedItemParam = "";
 						string sTrackedVisitorParam = "";
 						string sFilterParam = "";
 
-						string scUrl = "url=\"";
-						int iParam = sTag.IndexOf(scUrl);
+						string scParam = "url=\"";
+						int iParam = sTag.IndexOf(scParam);
 						if (iParam != -1)
 						{
-							int iParamEnd = sTag.IndexOf('"', iParam + scUrl.Length);
-							if (iParamEnd != -1) sUrl = SimpleHtmlDecode(sTag.Substring(iParam + scUrl.Length, iParamEnd - scUrl.Length - iParam));
+							int iParamEnd = sTag.IndexOf('"', iParam + scParam.Length);
+							if (iParamEnd != -1) sUrl = SimpleHtmlDecode(sTag.Substring(iParam + scParam.Length, iParamEnd - scParam.Length - iParam));
 						}
 
-						scUrl = "text=\"";
-						iParam = sTag.IndexOf(scUrl);
+						scParam = "text=\"";
+						iParam = sTag.IndexOf(scParam);
 						if (iParam != -1)
 						{
-							int iParamEnd = sTag.IndexOf('"', iParam + scUrl.Length);
-							if (iParamEnd != -1) sText2 = SimpleHtmlDecode(sTag.Substring(iParam + scUrl.Length, iParamEnd - scUrl.Length - iParam));
+							int iParamEnd = sTag.IndexOf('"', iParam + scParam.Length);
+							if (iParamEnd != -1) sLinkText = SimpleHtmlDecode(sTag.Substring(iParam + scParam.Length, iParamEnd - scParam.Length - iParam));
 						}
 
-						scUrl = "goal=\"";
-						iParam = sTag.IndexOf(scUrl);
+						scParam = "goal=\"";
+						iParam = sTag.IndexOf(scParam);
 						if (iParam != -1)
 						{
-							int iParamEnd = sTag.IndexOf('"', iParam + scUrl.Length);
-							if (iParamEnd != -1) sGoalParam = SimpleHtmlDecode(sTag.Substring(iParam + scUrl.Length, iParamEnd - scUrl.Length - iParam));
+							int iParamEnd = sTag.IndexOf('"', iParam + scParam.Length);
+							if (iParamEnd != -1) sGoalParam = SimpleHtmlDecode(sTag.Substring(iParam + scParam.Length, iParamEnd - scParam.Length - iParam));
 						}
 
-						scUrl = "trackedfile=\"";
-						iParam = sTag.IndexOf(scUrl);
+						scParam = "trackedfile=\"";
+						iParam = sTag.IndexOf(scParam);
 						if (iParam != -1)
 						{
-							int iParamEnd = sTag.IndexOf('"', iParam + scUrl.Length);
-							if (iParamEnd != -1) sTrackedFileParam = SimpleHtmlDecode(sTag.Substring(iParam + scUrl.Length, iParamEnd - scUrl.Length - iParam));
+							int iParamEnd = sTag.IndexOf('"', iParam + scParam.Length);
+							if (iParamEnd != -1) sTrackedFileParam = SimpleHtmlDecode(sTag.Substring(iParam + scParam.Length, iParamEnd - scParam.Length - iParam));
 						}
 
-						scUrl = "trackeditem=\"";
-						iParam = sTag.IndexOf(scUrl);
+						scParam = "trackeditem=\"";
+						iParam = sTag.IndexOf(scParam);
 						if (iParam != -1)
 						{
-							int iParamEnd = sTag.IndexOf('"', iParam + scUrl.Length);
-							if (iParamEnd != -1) sTrackedItemParam = SimpleHtmlDecode(sTag.Substring(iParam + scUrl.Length, iParamEnd - scUrl.Length - iParam));
+							int iParamEnd = sTag.IndexOf('"', iParam + scParam.Length);
+							if (iParamEnd != -1) sTrackedItemParam = SimpleHtmlDecode(sTag.Substring(iParam + scParam.Length, iParamEnd - scParam.Length - iParam));
 						}
 
-						scUrl = "trackedvisitor=\"";
-						iParam = sTag.IndexOf(scUrl);
+						scParam = "trackedvisitor=\"";
+						iParam = sTag.IndexOf(scParam);
 						if (iParam != -1)
 						{
-							int iParamEnd = sTag.IndexOf('"', iParam + scUrl.Length);
-							if (iParamEnd != -1) sTrackedVisitorParam = SimpleHtmlDecode(sTag.Substring(iParam + scUrl.Length, iParamEnd - scUrl.Length - iParam));
+							int iParamEnd = sTag.IndexOf('"', iParam + scParam.Length);
+							if (iParamEnd != -1) sTrackedVisitorParam = SimpleHtmlDecode(sTag.Substring(iParam + scParam.Length, iParamEnd - scParam.Length - iParam));
 						}
 
-						scUrl = "filter=\"";
-						iParam = sTag.IndexOf(scUrl);
+						scParam = "filter=\"";
+						iParam = sTag.IndexOf(scParam);
 						if (iParam != -1)
 						{
-							int iParamEnd = sTag.IndexOf('"', iParam + scUrl.Length);
-							if (iParamEnd != -1) sFilterParam = SimpleHtmlDecode(sTag.Substring(iParam + scUrl.Length, iParamEnd - scUrl.Length - iParam));
+							int iParamEnd = sTag.IndexOf('"', iParam + scParam.Length);
+							if (iParamEnd != -1) sFilterParam = SimpleHtmlDecode(sTag.Substring(iParam + scParam.Length, iParamEnd - scParam.Length - iParam));
 						}
 
 						if (!string.IsNullOrWhiteSpace(sTrackedFileParam) || !string.IsNullOrWhiteSpace(sGoalParam) || !string.IsNullOrWhiteSpace(sTrackedItemParam) || !string.IsNullOrWhiteSpace(sTrackedVisitorParam) || !string.IsNullOrWhiteSpace(sFilterParam))
@@ -294,16 +294,16 @@ namespace Jaltavan.WLEWebApp
 							bExtraControls = true;
 						}
 
-						if (!string.IsNullOrWhiteSpace(sUrl) && !string.IsNullOrWhiteSpace(sText2) && IsLinkUrl(sUrl))
+						if (!string.IsNullOrWhiteSpace(sUrl) && !string.IsNullOrWhiteSpace(sLinkText) && IsLinkUrl(sUrl))
 						{
 							HyperLink urlLink = new HyperLink();
 							urlLink.NavigateUrl = sUrl;
-							urlLink.Text = Server.HtmlEncode(InsertHTMLTextSpaces(TruncateText(sText2, true), true));
+							urlLink.Text = Server.HtmlEncode(InsertHTMLTextSpaces(TruncateText(sLinkText, true), true));
 							urlLink.Target = "_blank";
 							urlLink.Attributes.Add("rel", "nofollow");
 							controls.Add(urlLink);
 						}
-						else if (!string.IsNullOrWhiteSpace(sText2)) controls.Add(new LiteralControl(Server.HtmlEncode(sText2)));
+						else if (!string.IsNullOrWhiteSpace(sLinkText)) controls.Add(new LiteralControl(Server.HtmlEncode(sLinkText)));
 
 						if (bExtraControls) controls.Add(new LiteralControl("</td></tr></table>"));
 					}

@@ -115,12 +115,12 @@ namespace Jaltavan.WLEWebApp
                 {
                     noItem = true;
                     sbn.Append(", items: {");
-                    foreach (TreeNode node2 in node.ChildNodes)
+                    foreach (TreeNode child in node.ChildNodes)
                     {
-                        if (node2.Value != "600A495C-4FCF-4841-AB15-FC1A6FAFF6F8" && node2.Value != "41B0E628-F09F-46BF-A164-3376BB092571")
+                        if (child.Value != "600A495C-4FCF-4841-AB15-FC1A6FAFF6F8" && child.Value != "41B0E628-F09F-46BF-A164-3376BB092571")
                         {
                             noItem = false;
-                            sbn.Append("'" + Utils.StrToHTMLID(node2.Value) + "': {name: '" + Utils.JavaScriptEncode(node2.Text) + "'},");
+                            sbn.Append("'" + Utils.StrToHTMLID(child.Value) + "': {name: '" + Utils.JavaScriptEncode(child.Text) + "'},");
                         }
                     }
                     sbn.Append("}");
@@ -168,24 +168,24 @@ namespace Jaltavan.WLEWebApp
                         category = new TreeNode(info.category);
                         contentsTreeView.Nodes.Add(category);
                     }
-                    TreeNode node1 = null;
+                    TreeNode section = null;
                     foreach (TreeNode node in category.ChildNodes)
                     {
                         if (node.Text == info.section)
                         {
-                            node1 = node;
+                            section = node;
                             break;
                         }
                     }
-                    if (node1 == null)
+                    if (section == null)
                     {
-                        node1 = new TreeNode(info.section);
-                        node1.Value = info.UID;
-                        category.ChildNodes.Add(node1);
+                        section = new TreeNode(info.section);
+                        section.Value = info.UID;
+                        category.ChildNodes.Add(section);
                         category.Expanded = false;
                     }
                     else
-                        node1.Value += ";" + info.UID;
+                        section.Value += ";" + info.UID;
                 }
             }
             catch (WLEReportException)
@@ -902,13 +902,13 @@ namespace Jaltavan.WLEWebApp
                             bool dailyActivityChart = false;
 
                             ReportChartControl defChart = null;
-                            int asd = i;
+                            int chartBegin = i;
                             if (WLESession.IsFlashChartsFallbackEnabled())
                                 defChart = ProcessChart(commandList, ref i, UID, bDashboardMode, reportStyle, true, out fallback, out dailyActivityChart);
 
                             if (!fallback)
                             {
-                                i = asd;
+                                i = chartBegin;
                                 ctl = chart = ProcessFlashChart(commandList, ref i, UID, chartID, bDashboardMode, reportStyle, defChart, out dailyActivityChart);
                             }
                             else
