@@ -377,7 +377,7 @@ namespace Jaltavan.WLEWebApp
 
 							cell.Controls.Add(new LiteralControl
 								(
-									"<table cellspacing=\"0\" cellpadding=\"0\" border=\"0\" width=\"" + InlineChartWidth + "\"><tr><td class=\"TableChartBar\" style=\"width:" + (lWidth + 1) + "px\"></td><td style=\"width:" + (200 - lWidth - 1) + "px\"></td></tr></table>"
+									"<table cellspacing=\"0\" cellpadding=\"0\" border=\"0\" width=\"" + InlineChartWidth + "\"><tr><td class=\"TableChartBar\" style=\"width:" + (lWidth + 1) + "px\"></td><td style=\"width:" + (InlineChartWidth - lWidth - 1) + "px\"></td></tr></table>"
 								)
 							);
 						}

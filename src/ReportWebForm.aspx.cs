@@ -334,7 +334,7 @@ namespace Jaltavan.WLEWebApp
                         break;
 
                     case WLEReporter.ReportCommand.ChartInfo:
-                        bMapFallback = (Utils.GetIntValueFromIniConfig(info.value, "MapFallback") > 0) ? true : false;
+                        bMapFallback = Utils.GetIntValueFromIniConfig(info.value, "MapFallback") > 0;
                         dailyActivityChart = Utils.GetIntValueFromIniConfig(info.value, "SwitchableDailyActivity") > 0;
                         break;
 
@@ -504,7 +504,6 @@ namespace Jaltavan.WLEWebApp
                         {
                             if (Utils.GetIntValueFromIniConfig(info.value, "MapFallback") > 0)
                             {
-                                chart = null;
                                 return null;
                             }
                             chart.State.MapSupported = Utils.GetIntValueFromIniConfig(info.value, "MapSupported") > 0;
@@ -680,7 +679,6 @@ namespace Jaltavan.WLEWebApp
                         {
                             if (Utils.GetIntValueFromIniConfig(info.value, "MapFallback") > 0)
                             {
-                                chart = null;
                                 return null;
                             }
                             chart.State.MapSupported = Utils.GetIntValueFromIniConfig(info.value, "MapSupported") > 0;
