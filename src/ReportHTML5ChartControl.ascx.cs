@@ -497,7 +497,7 @@ namespace Jaltavan.WLEWebApp
 
             for (int i = 0; i < m_SeriesList.Count; i++)
             {
-                seriesList.Add(new {index = i, valueField = i.ToString(), title = GetTruncatedLongString(m_SeriesList[i].name, 40), n = 2, i = i});
+                seriesList.Add(new {index = i, valueField = i.ToString(), title = GetTruncatedLongString(m_SeriesList[i].name, 40), lineThickness = 2, i = i});
             }
 
             var chartData = new List<Dictionary<string, object>>();
@@ -691,7 +691,7 @@ namespace Jaltavan.WLEWebApp
                     borderThickness = 1
                 },
 
-                // Map arrears
+                // Map areas
                 areasSettings = new
                 {
                     unlistedAreasColor = "#e7e7e7",
