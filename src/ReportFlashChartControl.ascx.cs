@@ -1027,9 +1027,9 @@ namespace Jaltavan.WLEWebApp
 					{
 						StringBuilder sb = new StringBuilder();
 
-						int ascii = Convert.ToInt32(p.x);
-						sb.Append(Convert.ToChar(ascii / 256));
-						sb.Append(Convert.ToChar(ascii % 256));
+						int areaCode = Convert.ToInt32(p.x);
+						sb.Append(Convert.ToChar(areaCode / 256));
+						sb.Append(Convert.ToChar(areaCode % 256));
 
 						string id = sb.ToString();
 

@@ -628,9 +628,9 @@ namespace Jaltavan.WLEWebApp
                 if (p.x != 0)
                 {
                     string str = String.Empty;
-                    int nst = Convert.ToInt32(p.x);
-                    str += Convert.ToChar(nst / 256);
-                    str += Convert.ToChar(nst % 256);
+                    int areaCode = Convert.ToInt32(p.x);
+                    str += Convert.ToChar(areaCode / 256);
+                    str += Convert.ToChar(areaCode % 256);
                     if (str == "UK")
                         str = "GB";
                     string sval = String.Format("{0} ({1:F2}%)", p.y.ToString("N0", System.Globalization.CultureInfo.InvariantCulture), total != 0 ? 100 * p.y / total : 0);
