@@ -54,7 +54,7 @@ public class WLESession
             WLEReporter.GetProfileList(list, HttpContext.Current.User.Identity.Name, 
                                        WLEReporter.GetAuthenticationMode(HttpContext.Current.User));
         }
-        catch { list.Clear(); }
+        catch { return new List<ProfileListItem>(); }
         profiles = new List<ProfileListItem>();
         foreach (WLEReporter.ProfileInfo pi in list)
             profiles.Add(new ProfileListItem() { ID = pi.ID, DisplayName = pi.DisplayName });
