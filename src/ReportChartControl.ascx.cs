@@ -152,7 +152,7 @@ namespace Jaltavan.WLEWebApp {
 			m_VertXLabels = vertXLabels;
 			m_TruncateType = truncateType;
 
-			m_DateFormat = WLESession.GetDateFormat ();
+			m_DateFormat = dateFormat;
 
 			chart.Series.Clear ();
 			chart.ChartAreas.Clear ();

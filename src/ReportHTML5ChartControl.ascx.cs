@@ -183,7 +183,7 @@ namespace Jaltavan.WLEWebApp
             m_VertXLabels = vertXLabels;
             m_TruncateType = truncateType;
 
-            m_DateFormat = WLESession.GetDateFormat();
+            m_DateFormat = dateFormat;
 
             if (WLEReporter.IsTranslated())
             {
