@@ -1039,9 +1039,9 @@ namespace Jaltavan.WLEWebApp
 						writer.WriteStartElement("area");
 						writer.WriteAttributeString("mc_name", sb.ToString());
 						writer.WriteAttributeString("title", p.text);
-						writer.WriteAttributeString("value", p.y > 0 ? Math.Pow(p.y, 0.7).ToString() : "0");
+						writer.WriteAttributeString("value", p.y > 0 ? Math.Pow(p.y, 0.7).ToString(CultureInfo.InvariantCulture) : "0");
 						writer.WriteStartElement("description");
-						string value = string.Format("{0} ({1:F2}%)", p.y.ToString("N0", CultureInfo.InvariantCulture), sum != 0 ? 100 * p.y / sum : 0);
+						string value = string.Format(CultureInfo.InvariantCulture, "{0} ({1:F2}%)", p.y.ToString("N0", CultureInfo.InvariantCulture), sum != 0 ? 100 * p.y / sum : 0);
 						value = value.Replace('.', (char)1).Replace(',', m_chThousandSeparator).Replace((char)1, m_chDecimalSeparator);
 						writer.WriteCData(value);
 						writer.WriteEndElement();

@@ -633,7 +633,7 @@ namespace Jaltavan.WLEWebApp
                     str += Convert.ToChar(areaCode % 256);
                     if (str == "UK")
                         str = "GB";
-                    string sval = String.Format("{0} ({1:F2}%)", p.y.ToString("N0", System.Globalization.CultureInfo.InvariantCulture), total != 0 ? 100 * p.y / total : 0);
+                    string sval = String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} ({1:F2}%)", p.y.ToString("N0", System.Globalization.CultureInfo.InvariantCulture), total != 0 ? 100 * p.y / total : 0);
                     sval = sval.Replace('.', '\x01').Replace(',', m_chThousandSeparator).Replace('\x01', m_chDecimalSeparator);
 
                     mapData.Add(new

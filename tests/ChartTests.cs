@@ -27,6 +27,14 @@ namespace WLEWebApp.Tests
                        .ToDictionary(g => g.Key, g => g.Count());
         }
 
+        // The data of the page's first Flash chart, passed in its FlashVars or in the file that they name
+        private static string FlashChartData(string html)
+        {
+            string flashVars = WebUtility.UrlDecode(Regex.Match(html, "FlashVars: \"([^\"]*)\"").Groups[1].Value);
+            Match inline = Regex.Match(flashVars, "&(?:chart|map)_data=(.*)", RegexOptions.Singleline);
+            return inline.Success ? inline.Groups[1].Value : File.ReadAllText(Path.Combine(SiteFixture.Root, "src", Regex.Match(flashVars, "data_file=([^?&]*)").Groups[1].Value));
+        }
+
         [Fact]
         public void HTML5ChartsCarryEngineValues()
         {
@@ -43,7 +51,8 @@ namespace WLEWebApp.Tests
             browser = Browser.OpenSection(m_Site, "shop", "4_0");
             JsonElement map = JsonDocument.Parse(Regex.Match(browser.Html, "AmCharts.makeChart\\(\"Chart1_Div\",(\\{.*?\\})\\);").Groups[1].Value).RootElement;
             Assert.Equal("worldLow", map.GetProperty("dataProvider").GetProperty("map").GetString());
-            Assert.Contains(map.GetProperty("dataProvider").GetProperty("areas").EnumerateArray(), area => area.GetProperty("id").GetString() == "US");
+            JsonElement us = map.GetProperty("dataProvider").GetProperty("areas").EnumerateArray().First(area => area.GetProperty("id").GetString() == "US");
+            Assert.Matches("Hits: \\d+ \\(\\d+\\.\\d\\d%\\)$", us.GetProperty("description").GetString());
             Assert.DoesNotContain("Chart2_Div", browser.Html);
             string html = browser.PostBack("reportUpdatePanel", Regex.Match(browser.Html, "(ChartMap-[0-9A-F_]+\\$)0").Groups[1].Value + "0");
             JsonElement pie = JsonDocument.Parse(Regex.Match(html, "AmCharts.makeChart\\(\"Chart1_Div\",(\\{.*?\\})\\);").Groups[1].Value).RootElement;
@@ -56,13 +65,15 @@ namespace WLEWebApp.Tests
         {
             Browser browser = Browser.OpenSection(m_Site, "blog", "1_0");
             Assert.Contains("swfobject.embedSWF(\"Files/amcharts/flash/amline.swf\", \"Chart1_FlDiv\"", browser.Html);
-            string flashVars = WebUtility.UrlDecode(Regex.Match(browser.Html, "FlashVars: \"([^\"]*)\"").Groups[1].Value);
-            string data = flashVars.Contains("chart_data=") ? flashVars.Substring(flashVars.IndexOf("chart_data=") + 11)
-                : File.ReadAllText(Path.Combine(SiteFixture.Root, "src", Regex.Match(flashVars, "data_file=([^?&]*)").Groups[1].Value));
+            string data = FlashChartData(browser.Html);
             Dictionary<DateTime, int> hits = DailyHits("blog");
             DateTime last = hits.Keys.Max();
             Assert.Contains(">" + hits[last] + "<", data);
             Assert.Matches("<div class=\"NoFlashInstalled\" style=\"display:none\">\\s*<img id=\"[^\"]*\" src=\"TempFiles/ChartPic_", browser.Html);
+
+            // the map's values and percentages keep their decimal points on a server whose culture writes decimal commas
+            Assert.Matches("<area mc_name=\"US\" title=\"United States\" value=\"\\d+\\.\\d+\"><description><!\\[CDATA\\[\\d+ \\(\\d+\\.\\d\\d%\\)\\]\\]>",
+                           FlashChartData(Browser.OpenSection(m_Site, "blog", "4_0").Html));
         }
 
         [Fact]

@@ -34,6 +34,8 @@ namespace WLEWebApp.Tests
             info.Environment["WLE_PORT"] = port.ToString();
             info.Environment["WLE_FASTCGI_PORT"] = FreePort().ToString();
             info.Environment["WLE_DATA"] = DataDir;
+            // a server culture that writes decimal commas
+            info.Environment["LANG"] = "fr_FR.UTF-8";
             m_Process = Process.Start(info);
             m_Process.OutputDataReceived += (s, e) => { };
             m_Process.ErrorDataReceived += (s, e) => { };
