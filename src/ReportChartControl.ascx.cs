@@ -98,7 +98,7 @@ namespace Jaltavan.WLEWebApp {
 			if (findChars [0] == '/') {
 				int breakPos = 0;
 
-				for (int findPos = Math.Max (0, st.Length - maxLength - 3); findPos < st.Length; findPos++) {
+				for (int findPos = Math.Max (0, st.Length - maxLength + 3); findPos < st.Length; findPos++) {
 					if (st [findPos] == ' ' || st [findPos] == '/' || st [findPos] == '\\') {
 						if (st [findPos] == ' ') {
 							breakPos = findPos + 1;
@@ -111,9 +111,9 @@ namespace Jaltavan.WLEWebApp {
 				}
 
 				if (breakPos > 0) {
-					st = st.Substring (breakPos - 1);
+					st = st.Substring (breakPos);
 				} else {
-					st = st.Substring (Math.Max (0, st.Length - maxLength - 3));
+					st = st.Substring (Math.Max (0, st.Length - maxLength + 3));
 				}
 
 				st = "..." + st;

@@ -198,7 +198,7 @@ namespace Jaltavan.WLEWebApp
 
 				if (pos > 0)
 				{
-					st = st.Substring(pos - 1);
+					st = st.Substring(pos);
 				}
 				else
 				{

@@ -135,7 +135,7 @@ namespace Jaltavan.WLEWebApp
             if (bChop)
             {
                 int position = 0;
-                for (int i = Math.Max(0, st.Length - maxLength - 3); i < st.Length; i++)
+                for (int i = Math.Max(0, st.Length - maxLength + 3); i < st.Length; i++)
                 {
                     if (st[i] == ' ' || st[i] == '/' || st[i] == '\\')
                     {
@@ -152,11 +152,11 @@ namespace Jaltavan.WLEWebApp
 
                 if (position > 0)
                 {
-                    st = st.Substring(position - 1);
+                    st = st.Substring(position);
                 }
                 else
                 {
-                    st = st.Substring(Math.Max(0, st.Length - maxLength - 3));
+                    st = st.Substring(Math.Max(0, st.Length - maxLength + 3));
                 }
                 st = "..." + st;
             }

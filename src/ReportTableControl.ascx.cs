@@ -102,7 +102,7 @@ namespace Jaltavan.WLEWebApp
 			if (!m_Dashboard || text.Length <= 75) return text;
 			if (bUrl)
 			{
-				int iSlashIndex = text.IndexOf('/', text.ToLowerInvariant().StartsWith("http://") ? 7 : 0);
+				int iSlashIndex = text.IndexOf('/', text.ToLowerInvariant().StartsWith("http://") ? 7 : text.ToLowerInvariant().StartsWith("https://") ? 8 : 0);
 				if (iSlashIndex == -1) return text.Substring(0, 72) + "...";
 				if (iSlashIndex >= 70) return text.Substring(0, Math.Min(72, iSlashIndex + 1)) + "...";
 				return text.Substring(0, iSlashIndex + 1) + "..." + text.Substring(text.Length - (75 - iSlashIndex - 4));

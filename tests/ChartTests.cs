@@ -77,6 +77,31 @@ namespace WLEWebApp.Tests
         }
 
         [Fact]
+        public void LongPagesAndReferrersAreShortenedToFit()
+        {
+            string Hits(string day) => string.Concat(Enumerable.Repeat(day + " 11:00:00\t198.51.100.7\tUS\t/support/knowledge-base/articles/configuring-the-log-analyzer-reports.html\t" +
+                                                                       "https://www.example-partner-site.com/blog/2026/10/the-best-log-analysis-tools-compared.html\n", 40));
+            string shop = m_Site.ReadData("profiles/shop/hits.log"), blog = m_Site.ReadData("profiles/blog/hits.log");
+            m_Site.WriteData("profiles/shop/hits.log", shop + Hits("2026-10-27"));
+            m_Site.WriteData("profiles/blog/hits.log", blog + Hits("2026-10-18"));
+            try
+            {
+                Browser browser = Browser.OpenSection(m_Site, "shop", "2_0");
+                Assert.Contains("\"category\":\".../configuring-the-log-analyzer-reports.html\"", browser.Html);
+                Assert.Contains(">.../configuring-the-log-analyzer-reports.html<", FlashChartData(Browser.OpenSection(m_Site, "blog", "2_0").Html));
+
+                // a dashboard link keeps the https address's host
+                browser.Get("ReportWebForm.aspx?id=shop");
+                Assert.Contains(">https://www.example-partner-site.com/ ...st-log-analysis-tools-compared.html</a>", browser.Html);
+            }
+            finally
+            {
+                m_Site.WriteData("profiles/shop/hits.log", shop);
+                m_Site.WriteData("profiles/blog/hits.log", blog);
+            }
+        }
+
+        [Fact]
         public void StaticChartsAfterFlashIsSwitchedOffDrawEngineValues()
         {
             Browser browser = Browser.OpenSection(m_Site, "blog", "2_0");
